@@ -67,7 +67,7 @@ namespace PatentRuntime
                             session.RecoveryItemNumber = "";
                         }
                     }
-                }, notify: false);
+                }, recoverTime: false);
                 // Each lane is built with this coordinator as its first constructor argument and
                 // one session's AccountId, so lanes only ever claim items assigned to that
                 // account.
@@ -82,7 +82,7 @@ namespace PatentRuntime
                     // blocked by a lane, then pause, then leftover pending items. A cancel
                     // therefore wins even if the job was also blocked.
                     if (cancelRequested || result.Job.Status == "cancelling") return FinishJob(jobId, "cancelled", cancelPending: true);
-                    if (result.Job.Status == "blocked") return OfficialQueryProgress.FromState(result, hasMore: true);
+                    if (result.Job.Status == "blocked") return OfficialQueryProgress.FromState(result, workerActive: true);
                     if (pauseRequested || result.Job.Status == "pausing" || result.Job.Status == "paused") return FinishJob(jobId, "paused", cancelPending: false);
                     // All lanes have returned yet items remain pending, which happens when lanes
                     // stopped on suspended sessions or exhausted recovery attempts, so the job is
@@ -92,154 +92,13 @@ namespace PatentRuntime
                         // browser_bridge_unavailable. If every session is clear or only shows
                         // browser_bridge_unavailable, that code is used as the job's block reason.
                         string reason = result.Job.AccountSessions.Select(s => s.QueryBlockReason).FirstOrDefault(code => !string.IsNullOrEmpty(code) && code != "browser_bridge_unavailable") ?? "browser_bridge_unavailable";
-                        OfficialQueryState blocked = UpdateState(current => { current.Job.Status = "blocked"; current.Job.BlockReason = reason; current.Job.UpdatedAtUtc = DateTime.UtcNow; }, notify: false);
+                        OfficialQueryState blocked = UpdateState(current => { current.Job.Status = "blocked"; current.Job.BlockReason = reason; current.Job.UpdatedAtUtc = DateTime.UtcNow; }, recoverTime: false);
                         RecordQueue(blocked.Job, "queue_blocked", reason, "running");
-                        Publish(blocked); return OfficialQueryProgress.FromState(blocked, hasMore: true);
+                        Publish(blocked); return OfficialQueryProgress.FromState(blocked, workerActive: true);
                     }
                 } while (TryScheduleAutomaticRecheck(jobId));
                 return FinishJob(jobId, "completed", cancelPending: false);
                 } finally { foreach (OfficialQueryCoordinator lane in lanes) lane.running = false; lanes = null; }
-            }
-
-            /// <summary>
-            /// Loops until this lane has no claimable work, the job leaves running, or pause or
-            /// cancel is requested. It returns rather than throwing for normal stops so
-            /// RunParallelAsync can judge the combined result.
-            /// </summary>
-            private async Task RunLaneAsync(string jobId)
-            {
-                try {
-                    // Every pass reloads state, because other lanes and the waits below change it
-                    // between iterations.
-                    while (!pauseRequested && !cancelRequested) {
-                        OfficialQueryState state = stateStore.Load();
-                        if (state.Job == null || state.Job.Id != jobId) throw new InvalidOperationException("并行任务已变化。");
-                        if (state.Job.Status != "running") return;
-                        OfficialAccountSession session = state.Job.AccountSessions.First(s => s.AccountId == accountId);
-                        // A blocked session either waits for its scheduled recovery or, without a
-                        // schedule or after two attempts, ends the lane and leaves its items
-                        // pending for the job-level blocked decision.
-                        if (!string.IsNullOrEmpty(session.QueryBlockReason)) {
-                            if (!session.RecoveryNotBeforeUtc.HasValue || session.RecoveryAttempts >= 2) return;
-                            await WaitWithControlAsync(session.RecoveryNotBeforeUtc.Value).ConfigureAwait(false);
-                            bool recovered = false;
-                            // The conditions are checked again inside the update because the wait
-                            // may have ended early or another writer may have cleared the block.
-                            // For example, attempts at 0 with the recovery time passed becomes
-                            // attempts 1 with the block cleared. A third block with attempts at 2
-                            // ends the lane at the check above.
-                            OfficialQueryState afterRecovery = UpdateState(current => {
-                                OfficialAccountSession recovering = current.Job.AccountSessions.First(s => s.AccountId == accountId);
-                                if (string.IsNullOrEmpty(recovering.QueryBlockReason)) return;
-                                if (pauseRequested || cancelRequested || current.Job.Status != "running" || !recovering.RecoveryNotBeforeUtc.HasValue || DateTime.UtcNow < recovering.RecoveryNotBeforeUtc.Value || recovering.RecoveryAttempts >= 2) return;
-                                recovering.RecoveryAttempts++; recovering.ConsecutiveOutcomeMismatches = 0; recovering.ConsecutiveBridgeTimeouts = 0;
-                                // Notes the first pending item number in the whole job, not just
-                                // this lane's, and resets ParallelBatchClaimed so the next claim
-                                // may start a new batch.
-                                recovering.RecoveryItemNumber = current.Job.Items.Where(i => i.Status == "pending").Select(i => i.ApplicationNumber).FirstOrDefault() ?? "";
-                                recovering.QueryBlockReason = ""; current.Job.ParallelBatchClaimed = 0;
-                                recovered = true;
-                            }, notify: false);
-                            if (recovered) { RecordQueue(afterRecovery.Job, "queue_transition", "account_recovery_retry", "running"); Publish(afterRecovery); }
-                            continue;
-                        }
-                        // Only items assigned to this lane's account are considered, so lanes
-                        // never compete for the same item.
-                        OfficialQueryItem next = state.Job.Items.FirstOrDefault(i => i.Status == "pending" && i.AssignedAccountId == accountId);
-                        if (next == null) return;
-                        // A skipped item has already been moved out of pending, so continuing
-                        // reloads state and picks the next one.
-                        if (ShouldSkipChangedItem(state.Job, next)) continue;
-                        // Each wait is followed by continue instead of falling through, because a
-                        // window may have been extended or the job changed while waiting.
-                        if (next.RetryNotBeforeUtc.HasValue && DateTime.UtcNow < next.RetryNotBeforeUtc.Value) { await WaitWithControlAsync(next.RetryNotBeforeUtc.Value).ConfigureAwait(false); continue; }
-                        if (state.Job.AutomaticRecheckNotBeforeUtc.HasValue && DateTime.UtcNow < state.Job.AutomaticRecheckNotBeforeUtc.Value) { await WaitWithControlAsync(state.Job.AutomaticRecheckNotBeforeUtc.Value).ConfigureAwait(false); continue; }
-                        if (state.Job.BackgroundResumeNotBeforeUtc.HasValue && DateTime.UtcNow < state.Job.BackgroundResumeNotBeforeUtc.Value) { await WaitWithControlAsync(state.Job.BackgroundResumeNotBeforeUtc.Value).ConfigureAwait(false); continue; }
-                        if (state.RateLimitUntilUtc.HasValue && DateTime.UtcNow < state.RateLimitUntilUtc.Value) { await WaitWithControlAsync(state.RateLimitUntilUtc.Value).ConfigureAwait(false); continue; }
-
-                        string claimedNumber = null;
-                        // The claim re-runs the pause, status, rate-limit and request-spacing
-                        // checks on the state passed to UpdateState, so two lanes acting on the
-                        // same earlier snapshot cannot both pass a stale check.
-                        OfficialQueryState afterClaim = UpdateState(current => {
-                            if (current.Job == null || current.Job.Id != jobId) throw new InvalidOperationException("查询任务已变化。");
-                            if (pauseRequested || cancelRequested || current.Job.Status != "running" || current.Job.SettingsSnapshot == null) return;
-                            if (current.RateLimitUntilUtc.HasValue && DateTime.UtcNow < current.RateLimitUntilUtc.Value) return;
-                            DateTime now = DateTime.UtcNow; bool macOptimized = current.Job.SettingsSnapshot.ExperienceProfile == "mac_optimized";
-                            if (current.NextRequestAllowedAtUtc.HasValue && !macOptimized && now < current.NextRequestAllowedAtUtc.Value) return;
-                            OfficialQueryItem claimed = current.Job.Items.FirstOrDefault(i => i.Status == "pending" && i.AssignedAccountId == accountId && (!i.RetryNotBeforeUtc.HasValue || now >= i.RetryNotBeforeUtc.Value));
-                            // No eligible item and no batch in progress while the automatic
-                            // recheck window is still open means nothing is claimed yet.
-                            if (claimed == null && current.Job.ParallelBatchClaimed == 0 && current.Job.AutomaticRecheckNotBeforeUtc.HasValue && now < current.Job.AutomaticRecheckNotBeforeUtc.Value) return;
-                            // A batch claim needs: no eligible item for this lane, no batch in
-                            // progress, no resume or recheck window set, parallel enabled, at
-                            // least two sessions, all of them ready and unblocked, and at least
-                            // one pending patent-group item per session. For example, three such
-                            // sessions with five pending patent items start a batch of three.
-                            if (claimed == null && current.Job.ParallelBatchClaimed == 0 && !current.Job.BackgroundResumeNotBeforeUtc.HasValue && !current.Job.AutomaticRecheckNotBeforeUtc.HasValue && current.Job.SettingsSnapshot.ParallelEnabled && current.Job.AccountSessions != null && current.Job.AccountSessions.Count >= 2 && current.Job.AccountSessions.All(s => s.Status == OfficialAccountSession.StatusReady) && current.Job.AccountSessions.All(s => string.IsNullOrEmpty(s.QueryBlockReason)) && current.Job.Items.Count(i => i.Status == "pending" && OfficialRiskGroup.ForNumber(i.ApplicationNumber) == "patent") >= current.Job.AccountSessions.Count) {
-                                current.Job.ParallelBatchClaimed = current.Job.AccountSessions.Count;
-                                foreach (OfficialAccountSession batchSession in current.Job.AccountSessions) {
-                                    // Each session gets its own first eligible assigned item
-                                    // marked in_flight. Sessions with none are skipped, but
-                                    // ParallelBatchClaimed still holds the full session count.
-                                    // Only this lane's item is returned through claimedNumber, and
-                                    // the other lanes pick up their in_flight items from later
-                                    // state.
-                                    OfficialQueryItem assigned = current.Job.Items.FirstOrDefault(i => i.Status == "pending" && i.AssignedAccountId == batchSession.AccountId && (!i.RetryNotBeforeUtc.HasValue || now >= i.RetryNotBeforeUtc.Value));
-                                    if (assigned == null) continue;
-                                    assigned.Status = "in_flight"; assigned.ResultCode = ""; assigned.StartedAtUtc = now;
-                                    if (OfficialRiskGroup.ForNumber(assigned.ApplicationNumber) == "patent") batchSession.ParallelWindowRequests++;
-                                    if (batchSession.AccountId == accountId) claimedNumber = assigned.ApplicationNumber;
-                                }
-                                return;
-                            }
-                            // Outside a batch, a single claim is refused while any ready session
-                            // has already made two patent requests in the current parallel window.
-                            if (current.Job.AccountSessions != null && current.Job.AccountSessions.Any(s => s.Status == OfficialAccountSession.StatusReady && s.ParallelWindowRequests >= 2)) return;
-                            if (claimed == null) return;
-                            claimed.Status = "in_flight";
-                            claimed.ResultCode = "";
-                            claimed.StartedAtUtc = now;
-                            // Sets the shared spacing for all lanes. For example, with
-                            // RequestSecondsMinimum of 5, no lane may claim until five seconds
-                            // after now.
-                            current.NextRequestAllowedAtUtc = macOptimized ? null : new DateTime?(now.AddSeconds(current.Job.SettingsSnapshot.RequestSecondsMinimum));
-                            claimedNumber = claimed.ApplicationNumber;
-                        }, notify: false);
-                        // Nothing was claimed because a check inside the update refused or the
-                        // item was taken, so the lane polls again after 100 ms instead of
-                        // spinning.
-                        if (claimedNumber == null) { await Task.Delay(100).ConfigureAwait(false); continue; }
-                        // The counter lives on the parent and is shared by lanes running on
-                        // separate threads, hence the atomic increment.
-                        Interlocked.Increment(ref parent.diagnosticAttemptedCount);
-                        RecordItem(afterClaim.Job, afterClaim.Job.Items.First(value => value.ApplicationNumber == claimedNumber), "item_started");
-                        Publish(afterClaim);
-                        // The query receives a copy of the settings snapshot, so later changes to
-                        // the stored snapshot do not affect a request already under way.
-                        await QueryOneAsync(jobId, claimedNumber, afterClaim.Job.SettingsSnapshot.Copy()).ConfigureAwait(false);
-                        bool suspendedSession = false;
-                        OfficialQueryState afterRequest = UpdateState(current => {
-                            OfficialQueryItem queried = current.Job.Items.FirstOrDefault(i => i.ApplicationNumber == claimedNumber);
-                            if (queried != null && queried.Status == "success" && queried.ResultCode == "" && parent == null) current.ChinaFirstAuthenticatedSuccessAtUtc = DateTime.UtcNow;
-                            OfficialAccountSession currentSession = current.Job.AccountSessions.First(s => s.AccountId == accountId);
-                            // A block reason set during the query suspends this session for 90
-                            // seconds. The lane then exits, and the recovery path above handles
-                            // that window when the lane next runs.
-                            if (!string.IsNullOrEmpty(currentSession.QueryBlockReason)) { currentSession.RecoveryNotBeforeUtc = DateTime.UtcNow.AddSeconds(90); suspendedSession = true; return; }
-                            // Clears the retry time on this account's first pending item whose
-                            // window has already passed, so later checks treat it as plainly
-                            // pending.
-                            OfficialQueryItem retryable = current.Job.Items.FirstOrDefault(i => i.Status == "pending" && i.AssignedAccountId == accountId && i.RetryNotBeforeUtc.HasValue && DateTime.UtcNow >= i.RetryNotBeforeUtc.Value);
-                            if (retryable != null) retryable.RetryNotBeforeUtc = null;
-                        }, notify: false);
-                        if (suspendedSession) {
-                            requestScope.Diagnostic(new OfficialQueryDiagnosticEvent{ EventName = "checkpoint", Stage = "session", RawState = "browser_bridge_unavailable", DecisionCode = "browser_bridge_unavailable", Outcome = "failure", WriteResult = "preserved" });
-                            Publish(afterRequest);
-                            return;
-                        }
-                    }
-                } catch { pauseRequested = true; throw; }
             }
 
             /// <summary>
@@ -274,7 +133,7 @@ namespace PatentRuntime
                     job.ParallelBatchClaimed = 0;
                     job.UpdatedAtUtc = DateTime.UtcNow;
                     scheduled = true;
-                }, notify: false);
+                }, recoverTime: false);
                 if (scheduled) { RecordQueue(state.Job, "queue_transition", "automatic_recheck", "running"); Publish(state); }
                 return scheduled;
             }
@@ -307,7 +166,7 @@ namespace PatentRuntime
                     target.Status = code == "updated_elsewhere" ? "skipped_cached" : "skipped_policy";
                     target.ResultCode = code; target.FinishedAtUtc = DateTime.UtcNow;
                     current_.Job.UpdatedAtUtc = DateTime.UtcNow;
-                }, notify: false);
+                }, recoverTime: false);
                 // An item carrying this result code is logged as a policy decision, which excludes
                 // the case where another writer set a different outcome. State is published and
                 // true returned either way, so the lane reloads.
@@ -438,14 +297,14 @@ namespace PatentRuntime
                             }
                         }
                     }
-                }, notify: false);
+                }, recoverTime: false);
                 // On a coordinator with a parent, a block also stops that coordinator's own loop.
                 if (blocked && parent != null) pauseRequested = true;
                 OfficialQueryItem completed = state.Job.Items.FirstOrDefault(i => i.ApplicationNumber == applicationNumber);
                 if (completed != null) RecordItem(state.Job, completed, "item_finished");
                 if (blocked) RecordQueue(state.Job, "queue_blocked", resultCode, "running");
                 Publish(state);
-                return OfficialQueryProgress.FromState(state, hasMore: true);
+                return OfficialQueryProgress.FromState(state, workerActive: true);
             }
             /// <summary>
             /// Moves the job to its final status for this run and records the transition with the
@@ -465,10 +324,10 @@ namespace PatentRuntime
                     if (cancelPending)
                         CancelPending(current.Job); else current.Job.Status = status;
                     current.Job.UpdatedAtUtc = DateTime.UtcNow;
-                }, notify: false);
+                }, recoverTime: false);
                 RecordQueue(state.Job, "queue_transition", status == "completed" ? "no_pending_items" : (status == "paused" ? "run_paused" : "run_cancelled"), previousStatus);
                 Publish(state);
-                return OfficialQueryProgress.FromState(state, hasMore: true);
+                return OfficialQueryProgress.FromState(state, workerActive: true);
             }
             /// <summary>
             /// Only pending items become cancelled. Items still in flight keep their status.

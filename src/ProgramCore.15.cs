@@ -17,9 +17,9 @@ public static partial class ProgramCore {
     {
         public const string PlainWarning = "不加密备份会包含可直接读取的账号、登录密码、监控申请号及台账。任何取得配置文件或云端备份内容的人都能查看这些信息，也可修改内容。请只保存在自己可信的位置。";
         /// <summary>
-        /// A saved configuration in the credential store is taken to mean a fixed password exists.
+        /// A saved record in the credential store's backup-password slot means a fixed password exists.
         /// </summary>
-        public static bool HasPassword(string directory) => new OfficialLoginCredentialStore(directory).HasSavedConfiguration();
+        public static bool HasPassword(string directory) => new OfficialLoginCredentialStore(directory, backupPassword: true).HasSavedConfiguration();
         public static void Save(string directory, bool unencrypted, string password, bool riskAccepted)
         {
             // Plain backups need explicit risk acceptance. An empty password skips the length
@@ -31,7 +31,7 @@ public static partial class ProgramCore {
             using (BackupDataGuard.Enter(directory))
             {
             var policy = PatentAutomaticBackup.Policy(directory);
-            var store = new OfficialLoginCredentialStore(directory);
+            var store = new OfficialLoginCredentialStore(directory, backupPassword: true);
             OfficialLoginCredential previous = null;
             bool replacedPassword = false;
             try
@@ -44,7 +44,8 @@ public static partial class ProgramCore {
                 if (!string.IsNullOrEmpty(password))
                 {
                     previous = store.Read();
-                    // Store the fixed password in the existing credential store.
+                    // Store the fixed password in the credential store's own backup-password slot,
+                    // apart from every account's site login.
                     store.Save(new OfficialLoginCredential { Account = "固定备份密码", Password = password });
                     replacedPassword = true;
                 }
@@ -74,7 +75,7 @@ public static partial class ProgramCore {
         public static byte[] EncodeFixed(string directory, PatentBackupDocument data)
         {
             // Automatic backups use the saved fixed password.
-            var login = new OfficialLoginCredentialStore(directory).Read();
+            var login = new OfficialLoginCredentialStore(directory, backupPassword: true).Read();
             // Throws when no fixed password has been saved, so automatic backups never fall back
             // to plain output.
             if (login == null) throw new InvalidDataException("尚未设置固定备份密码，请先在“备份密码”中保存，或选择本次输入密码／不加密。");
@@ -94,7 +95,7 @@ public static partial class ProgramCore {
             // Existing backups stay portable: ignore this computer's fixed password when the file itself is plain.
             if (PatentBackup.IsPlaintext(bytes)) return PatentBackup.ReadBackup(bytes, "");
             if (!string.IsNullOrEmpty(password)) return PatentBackup.ReadBackup(bytes, password);
-            var login = new OfficialLoginCredentialStore(directory).Read();
+            var login = new OfficialLoginCredentialStore(directory, backupPassword: true).Read();
             if (login == null) throw new InvalidDataException("此备份已加密，请输入创建它时使用的密码。");
             try { return PatentBackup.ReadBackup(bytes, login.Password); }
             finally { login.Password = ""; login.Account = ""; }

@@ -206,7 +206,7 @@ namespace PatentRuntime
             /// is set by resource reference to the "Danger" or "Muted" key, so it follows later
             /// theme changes made by ApplyTheme.
             /// </summary>
-            private void SetStatus(string text, bool error)
+            private void SetStatus(string text, bool error = false)
             {
                 _status.Text = text ?? ""; _status.ToolTip = _status.Text;
                 _status.Visibility = string.IsNullOrWhiteSpace(text) ? Visibility.Collapsed : Visibility.Visible;

@@ -58,7 +58,7 @@ public static partial class ProgramCore {
         /// A null value becomes an empty string, and the foreground follows the named resource key,
         /// which defaults to Fg.
         /// </summary>
-        private static TextBlock Txt(string value, double size, bool bold, string brush = "Fg") { var t = new TextBlock{Text=value ?? "",FontSize=size,FontWeight=bold?FontWeights.SemiBold:FontWeights.Normal}; t.SetResourceReference(TextBlock.ForegroundProperty,brush); return t; }
+        private static TextBlock Txt(string value, double size, bool bold = false, string brush = "Fg") { var t = new TextBlock{Text=value ?? "",FontSize=size,FontWeight=bold?FontWeights.SemiBold:FontWeights.Normal}; t.SetResourceReference(TextBlock.ForegroundProperty,brush); return t; }
         /// <summary>
         /// Every button is registered in `_buttons`; colors are applied here only when `_colors`
         /// already exists, otherwise the button keeps whatever the template bindings give it until

@@ -91,7 +91,7 @@ public sealed partial class PatentWindow : Window
         }));
         wrapPanel.Children.Add(RecordButton("恢复官网资料", delegate
         {
-            UseRecord(p, RestoreSelectedToOfficial);
+            UseRecord(p, delegate { RestoreOfficialMetadata(p); });
         }));
         wrapPanel.Children.Add(RecordButton("复制申请号", delegate
         {
@@ -142,9 +142,9 @@ public sealed partial class PatentWindow : Window
                 AddDetailLine(feePanel, "官网备选区间", FormatPenaltyTier(tier, DateTime.Today));
             }
             StackPanel evidencePanel = new StackPanel();
-            // Raw evidence for the year goes into a collapsed expander as selectable read-only
-            // text. The expander is added even when there is no evidence for the year.
-            foreach (OfficialFeeEvidenceRecord evidence in (p.OfficialFeeEvidence ?? new List<OfficialFeeEvidenceRecord>()).Where((OfficialFeeEvidenceRecord x) => x.YearNo == yearGroup.Key))
+            // Raw evidence whose text names a fee type of the year goes into a collapsed
+            // expander as selectable read-only text. The expander is added even when there is no evidence for the year.
+            foreach (OfficialFeeEvidenceRecord evidence in (p.OfficialFeeEvidence ?? new List<OfficialFeeEvidenceRecord>()).Where(new FeeYearGroupContext { group = yearGroup }.HasMatchingFeeType))
             {
                 evidencePanel.Children.Add(CopyText(evidence.Section + (evidence.IsCurrent ? " · 当前" : " · 历史") + "\n" + evidence.RawJson));
             }
@@ -155,9 +155,9 @@ public sealed partial class PatentWindow : Window
                 Margin = new Thickness(0.0, 3.0, 0.0, 8.0)
             });
         }
-        // Tiers whose YearNo is null match no year group, so they are listed at the end under a
+        // Tiers whose YearNo is 0 name no year, so they are listed at the end under a
         // pending-year label.
-        foreach (CnipaPenaltyTier unassignedTier in (p.OfficialPenaltyTiers ?? new List<CnipaPenaltyTier>()).Where((CnipaPenaltyTier x) => !x.YearNo.HasValue))
+        foreach (CnipaPenaltyTier unassignedTier in (p.OfficialPenaltyTiers ?? new List<CnipaPenaltyTier>()).Where((CnipaPenaltyTier x) => x.YearNo == 0))
         {
             AddDetailLine(feePanel, "年度待核实", FormatPenaltyTier(unassignedTier, DateTime.Today));
         }
@@ -195,37 +195,10 @@ public sealed partial class PatentWindow : Window
             {
                 return;
             }
-            List<string> list = new List<string>();
-            foreach (string path in files)
-            {
-                FileInfo info = new FileInfo(path);
-                // Duplicates are found by comparing canonical paths with PathsEqual. A file
-                // already attached, or the same file dropped twice at once, is added only once,
-                // and paths that don't exist are skipped.
-                string text = CanonicalStoredPath(info.FullName);
-                if (File.Exists(text) && !p.Receipts.Any((ReceiptRecord x) => PathsEqual(CanonicalStoredPath(x.LocalPath), text)))
-                {
-                    // The receipt stores the file's path, and the receipt number and year are
-                    // inferred from the file name.
-                    p.Receipts.Add(new ReceiptRecord
-                    {
-                        UploadedAtUtc = DateTime.UtcNow,
-                        OriginalFileName = info.Name,
-                        LocalPath = info.FullName,
-                        ReceiptNumber = InferReceiptNumber(info.Name),
-                        YearNo = InferReceiptYear(info.Name)
-                    });
-                    list.Add(info.Name);
-                }
-            }
-            // Saving, refreshing and the status message happen only when at least one receipt was
-            // added. A drop made up only of duplicates or missing files changes nothing.
-            if (list.Count > 0)
-            {
-                _ledger.Save(0, _table);
-                RefreshViews();
-                SetStatus("已添加 " + list.Count + " 个票据");
-            }
+            // Dropped files take the same path as 关联票据: hashed, copied into the receipt archive
+            // and merged in one store update, where a file already attached (same content hash)
+            // is skipped.
+            _ = AttachReceiptsAsync(p, files);
         };
         receiptPanel.Children.Add(RecordButton("添加票据文件", delegate
         {
@@ -324,13 +297,9 @@ public sealed partial class PatentWindow : Window
             {
                 UseRecord(p, delegate
                 {
-                    // Only the receipt's link details are edited, and the status text confirms the
-                    // file itself is not overwritten. Saving and refreshing then rebuild these
-                    // tabs.
-                    EditReceiptInfo(receipt);
-                    _ledger.Save(null, _table);
-                    RefreshViews();
-                    SetStatus("票据关联已更新；票据文件未被覆盖");
+                    // Only the receipt's link details are edited; EditReceipt saves, rebuilds
+                    // these tabs and confirms that the file itself is not overwritten.
+                    EditReceipt(p, receipt);
                 });
             }));
             receiptItem.Children.Add(receiptButtons);
@@ -357,7 +326,7 @@ public sealed partial class PatentWindow : Window
         }
         // Each distinct observation time in the official evidence counts as one check run, listed
         // newest first.
-        foreach (DateTime observedAt in (from x in p.OfficialFeeEvidence ?? new List<OfficialFeeEvidenceRecord>() select x.ObservedAtUtc).Distinct().OrderByDescending((DateTime x) => x))
+        foreach (DateTime observedAt in (from x in p.OfficialFeeEvidence ?? new List<OfficialFeeEvidenceRecord>() select x.LastSeenAtUtc).Distinct().OrderByDescending((DateTime x) => x))
         {
             AddDetailLine(historyPanel, "官网核查记录", observedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"));
         }
@@ -495,12 +464,12 @@ public sealed partial class PatentWindow : Window
         _table.ContextMenu = contextMenu;
         AddMenu(contextMenu, "查看详情", delegate
         {
-            ShowDetail(full: true);
+            ShowDetail(show: true);
         });
         AddMenu(contextMenu, "登记缴费", AddManualPayment);
         AddMenu(contextMenu, "核查此专利", async delegate
         {
-            await QuerySelectedAsync(automatic: false);
+            await QuerySelectedAsync(feesOnly: false);
         });
         AddMenu(contextMenu, "查看最近查询失败原因", delegate
         {

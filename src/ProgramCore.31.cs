@@ -249,10 +249,9 @@ namespace PatentRuntime
             {
                 try
                 {
-                    // Rows are re-rendered and the count is reported only when attaching succeeds;
-                    // any exception's message goes to the status bar.
-                    var receipts = await _ledger.AttachReceiptsAsync(_store, patent.ApplicationNumber, paths);
-                    RenderRows(); SetStatus("已绑定 " + receipts.Count + " 份票据。");
+                    // AddReceiptsAsync hashes, archives and merges the files in one store update
+                    // and reports skipped files; any other exception's message goes to the status bar.
+                    await AddReceiptsAsync(patent, paths);
                 }
                 catch (Exception error) { SetStatus(error.Message, true); }
             }
@@ -291,7 +290,7 @@ namespace PatentRuntime
                 // has been removed since the dialog opened. A blank year is stored as 0, the
                 // returned ledger replaces _ledger, and _detailSignature is cleared before the
                 // rows are re-rendered.
-                try { _ledger = _store.Update(l => { var target = Require(l, patent.ApplicationNumber).Receipts.FirstOrDefault(r => r.Id == receipt.Id) ?? throw new InvalidOperationException("票据关联已变化。"); target.YearNo = string.IsNullOrWhiteSpace(dialog.Value("year")) ? 0 : int.Parse(dialog.Value("year")); target.ReceiptNumber = dialog.Value("number"); target.IssuedAt = ParseOptionalDate(dialog.Value("date")); target.Notes = dialog.Value("notes"); }); _detailSignature = ""; RenderRows(); }
+                try { _ledger = _store.Update(l => { var target = Require(l, patent.ApplicationNumber).Receipts.FirstOrDefault(r => r.Id == receipt.Id) ?? throw new InvalidOperationException("票据关联已变化。"); target.YearNo = string.IsNullOrWhiteSpace(dialog.Value("year")) ? 0 : int.Parse(dialog.Value("year")); target.ReceiptNumber = dialog.Value("number"); target.IssuedAt = ParseOptionalDate(dialog.Value("date")); target.Notes = dialog.Value("notes"); }); _detailSignature = ""; RenderRows(); SetStatus("票据关联已更新；票据文件未被覆盖"); }
                 catch (Exception error) { SetStatus(error.Message, true); }
             }
 

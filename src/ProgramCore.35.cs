@@ -121,11 +121,11 @@ namespace PatentRuntime
                     }
                     // The count shown comes from the capped list, so it never exceeds 200.
                     _logHint.Text = "匹配 " + _filteredRequestEvents.Count + " 条 · 显示最近 " + Math.Min(200, _filteredRequestEvents.Count) + " 条摘要，完整内容可复制或导出。" + (job != "" || key != "" || stage != "全部接口" ? " 当前已筛选。" : "") + (_onlyFailedLogs ? " 仅失败。" : "") + (String.IsNullOrEmpty(_diagnostics.Warning) ? "" : "\n" + _diagnostics.Warning);
-                    // Looks for the last successful fee request that is manual, either by actor or
-                    // by decision code. This search covers all loaded events, not only the
-                    // filtered rows.
-                    var manual = System.Linq.Enumerable.LastOrDefault(_loadedRequestEvents, e => e != null && e.Stage == "fee"
-                        && (e.Actor == "manual" || string.Equals(e.DecisionCode, "official_manual_activity", StringComparison.Ordinal))
+                    // Looks for the last successful manual fee request: an observed one (stage
+                    // "manual"), or a fee request marked manual by actor or decision code. This
+                    // search covers all loaded events, not only the filtered rows.
+                    var manual = System.Linq.Enumerable.LastOrDefault(_loadedRequestEvents, e => e != null && (e.Stage == "manual" || e.Stage == "fee"
+                        && (e.Actor == "manual" || string.Equals(e.DecisionCode, "official_manual_activity", StringComparison.Ordinal)))
                         && OfficialRequestDiagnostics.IsSuccessfulRow(e.HttpStatus, e.ServiceCode, 0, e.DecisionCode));
                     // Looks for the last non-manual fee request with a business failure. It is
                     // paired with the manual row for the side-by-side comparison text.

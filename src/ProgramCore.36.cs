@@ -40,7 +40,7 @@ namespace PatentRuntime
     {
         public sealed partial class PatentWindow : Window
         {
-            private sealed partial class FormDialog : Window
+            internal sealed partial class FormDialog : Window
             {
                 /// <summary>
                 /// Adds two side-by-side buttons as a single row to whichever panel ActiveFields
@@ -593,7 +593,7 @@ namespace PatentRuntime
             /// Account and Password default to "" rather than null, and Type starts as a fixed
             /// login type.
             /// </summary>
-            private sealed class LoginProfileDraft
+            internal sealed class LoginProfileDraft
             {
                 public OfficialAccountProfile Profile;
                 public string Type = "自然人登录";

@@ -18,7 +18,7 @@ namespace PatentRuntime
     {
         public sealed partial class PatentWindow : Window
         {
-            internal sealed partial class LoginSetupContext
+            internal sealed partial class LoginDialogHandlers
             {
                 /// <summary>
                 /// Builds one checkbox per draft, then one for each parallel id that has no draft,
@@ -173,7 +173,7 @@ namespace PatentRuntime
                     {
                         try
                         {
-                            var profiles = await Task.Run(() => OfficialManagedBrowser.ReadProfiles(browser)).ConfigureAwait(true);
+                            var profiles = await Task.Run(() => OfficialManagedBrowser.ExistingProfiles(browser)).ConfigureAwait(true);
                             if (!dialog.IsVisible) return;
                             capture();
                             foreach (var item in profiles) profileLists[browser][item.Key] = item.Value;

@@ -40,6 +40,7 @@ namespace PatentRuntime
             /// </summary>
             private async Task AddReceiptsAsync(PatentRecord patent, string[] paths)
             {
+                var batch = new ImportBatch { Window = this, patent = patent };
                 string directory = _ledger.ReceiptArchiveDirectory;
                 // With no remembered directory the user must pick a rooted path; cancelling the
                 // dialog ends the whole add before any file is read or copied.
@@ -53,7 +54,7 @@ namespace PatentRuntime
                     directory = dialog.Value("archive").Trim();
                     // The directory is saved before any file is handled, so it stays remembered
                     // even if every file is later skipped; if saving fails, nothing is added.
-                    try { _ledger = await Task.Run(() => _ledger.WithReceiptArchiveDirectory(directory)); }
+                    try { var archive = new ArchiveDirectoryUpdate { archiveToSave = directory, Merge = batch }; _ledger = await Task.Run(() => archive.SaveArchiveDirectory()); }
                     catch (Exception ex) { SetStatus("归档目录未能保存：" + ex.Message, true); return; }
                 }
                 // Because HashSet.Add returns false for a repeat, two identical files in the same
@@ -101,7 +102,7 @@ namespace PatentRuntime
                         string local = file;
                         // LocalPath points at the archived copy, and the original file is left in
                         // place; its name survives only in Notes.
-                        if (!string.IsNullOrWhiteSpace(directory)) local = await Task.Run(() => CopyReceiptArchive(file, directory));
+                        if (!string.IsNullOrWhiteSpace(directory)) local = await Task.Run(() => new ReceiptArchiveCopier { archive = directory, year = year, name = name, ext = ext, HashMatcher = new FileHashMatcher { file = file, MergeContext = batch } }.CopyReceiptToArchive());
                         prepared.Add(new ReceiptRecord
                         {
                             LocalPath = local,
@@ -120,18 +121,9 @@ namespace PatentRuntime
                     {
                         // Association and the older-hash write-back happen in one background call
                         // that yields a single new ledger. Older hashes are written only when at
-                        // least one new receipt was prepared, and one that fails to write is
-                        // ignored.
-                        _ledger = await Task.Run(() =>
-                        {
-                            var ledger = _ledger.AssociateReceipts(patent.SystemId, prepared);
-                            foreach (var pair in legacyHashes)
-                            {
-                                Guid id;
-                                if (Guid.TryParse(pair.Key, out id)) { try { ledger = ledger.AssignLegacyReceiptHash(patent.SystemId, id, pair.Value); } catch { } }
-                            }
-                            return ledger;
-                        });
+                        // least one new receipt was prepared, and only blank hashes are filled.
+                        batch.prepared = prepared; batch.legacyHashes = legacyHashes;
+                        _ledger = await Task.Run(() => batch.MergeReceipts());
                         // _closed guards against the window having closed during the awaits.
                         if (!_closed) RenderRows();
                     }
@@ -147,7 +139,7 @@ namespace PatentRuntime
             /// backup tasks in order. A final automatic backup runs if none was restored, and
             /// _token and _userType are cleared only after all of this has finished.
             /// </summary>
-            private async Task DrainBackgroundWorkAsync()
+            internal async Task DrainBackgroundWorkAsync()
             {
                 if (_coordinator != null)
                 {
@@ -260,7 +252,7 @@ namespace PatentRuntime
                     scope.LoginRecovery = recovery;
                     scope.ApplicantSearchName = name;
                     // The request scope, including the applicant name and current page, reaches
-                    // QueryBrowserAsync only through options.
+                    // QueryBrowserWithAccountRouterCoreAsync only through options.
                     options.RequestContext = scope;
                     // total detects the site total changing between pages, and signatures detects
                     // the same page content coming back twice.
@@ -272,7 +264,7 @@ namespace PatentRuntime
                         {
                             cancel.ThrowIfCancellationRequested();
                             scope.ApplicantSearchPage = page;
-                            var attempt = await QueryBrowserAsync(context, "", "search", options.RequestTimeoutSeconds, options,
+                            var attempt = await QueryBrowserWithAccountRouterCoreAsync(context, "", "search", options.RequestTimeoutSeconds, options,
                                 cancel).ConfigureAwait(false);
                             var evidence = attempt.Event;
                             // Any 429 or positive Retry-After sets a wait clamped to 60 to 86400

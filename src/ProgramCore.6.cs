@@ -217,7 +217,7 @@ namespace PatentRuntime
                 var profile = ProfileDirectory(accountId); var executable = ResolveExecutable();
                 // The per-account launcher lock, named per browser, serializes work on the same
                 // profile while the owner is found and checked.
-                using (AcquireLauncher(Path.Combine(AccountDirectory(accountId), Browser == "chrome" ? "launcher.lock" : "msedge-launcher.lock"), cancel))
+                using (AcquireLauncher(Path.Combine(AccountDirectory(accountId), Browser == "chrome" ? "launcher.lock" : "msedge-launcher.lock"), cancel, null))
                 {
                     var owner = FindOwner(profile, executable, cancel);
                     // The process running the profile must be exactly the one the caller recorded

@@ -449,7 +449,7 @@ namespace PatentRuntime
             /// Records the state as the latest login state, reports "login:" plus the state, and
             /// emits a login-stage event.
             /// </summary>
-            public void LoginEvent(string state, string phase, bool? configured, Exception error, string subprogram,
+            public void LoginEvent(string state, string phase, bool? configured = null, Exception error = null, string subprogram = "",
                 string browserErrorType = "", string eventName = "", long? bridgeDurationMs = null,
                 bool? executionSucceeded = null, bool? resultPresent = null, string decisionCode = "")
             {

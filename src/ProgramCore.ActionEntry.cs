@@ -6,7 +6,7 @@
  * event. A `continue` restarts the pass after a login recovery or an account switch.
  * RecoverTimedOutAuthenticationAsync is the one-shot recovery for timeouts and bridge failures.
  * TestAutomaticLoginAsync logs in with its own context and proves the login by querying one stored
- * patent. RunAutomaticAsync runs that test on the thread pool and returns JSON.
+ * patent. RunAutomaticAsync runs the automatic ledger check through AutomaticRunState.
  */
 using System;
 using System.Collections.Generic;
@@ -68,6 +68,7 @@ namespace PatentRuntime
                 bool queryPagePrepared = false;
                 bool queryAuthorizationPrepared = false;
                 bool recoveryUsed = false;
+                var queryArgs = new OfficialQueryArgs { normalized = normalized, kind = kind, scope = scope, options = options };
                 // Setting LoginAttempted before the first request means a later token rejection in
                 // this call takes the no-second-login branch below.
                 if (scope.ExplicitLoginRetry && !scope.RecheckAuthenticationOnly && !scope.LoginAttempted)
@@ -110,7 +111,7 @@ namespace PatentRuntime
                             CookieStoreId = previousSession.CookieStoreId
                         };
                         scope.LoginEvent("query_page_preparing", "target_selection", null, null, "官网浏览器操作(安全)");
-                        try { target = await scope.LoginRecovery.Browser.TargetAsync("prepare_query", scope, cancel, true).ConfigureAwait(false); }
+                        try { target = await scope.LoginRecovery.Browser.ResolveTargetAsync("prepare_query", scope, cancel, true).ConfigureAwait(false); }
                         catch { scope.BrowserSession = previousSession; throw; }
                         if (target != "target_selected") scope.BrowserSession = previousSession;
                     }
@@ -125,7 +126,7 @@ namespace PatentRuntime
                             queryAuthorizationPrepared = true;
                             await OfficialLoginRecovery.EnsureLoginTurnAsync(scope, cancel).ConfigureAwait(false);
                             scope.LoginEvent("query_session_preparing", "query_authorization", null, null, "官网浏览器操作(安全)");
-                            target = await scope.LoginRecovery.Browser.TargetAsync("query_authorize", scope, cancel, true).ConfigureAwait(false);
+                            target = await scope.LoginRecovery.Browser.ResolveTargetAsync("query_authorize", scope, cancel, true).ConfigureAwait(false);
                         }
                         else if (scope.RecheckAuthenticationOnly) throw new OfficialLoginStoppedException(OfficialLoginStates.RecheckBlock(authorizationPage.State));
                     }
@@ -178,7 +179,7 @@ namespace PatentRuntime
                                 queryAuthorizationPrepared = true;
                                 scope.LoginEvent("query_session_preparing", "query_authorization", null, null, "官网浏览器操作(安全)");
                             }
-                            string authorization = await scope.LoginRecovery.Browser.TargetAsync(authorize ? "query_authorize" : "query", scope, cancel, authorize).ConfigureAwait(false);
+                            string authorization = await scope.LoginRecovery.Browser.ResolveTargetAsync(authorize ? "query_authorize" : "query", scope, cancel, authorize).ConfigureAwait(false);
                             if (authorization != "target_selected") throw new OfficialLoginStoppedException(authorization);
                             // Polls up to 10 times, 500 ms apart, so about 5 seconds. It stops
                             // early on query-ready, manual verification or a login form. Only
@@ -205,17 +206,11 @@ namespace PatentRuntime
                     // 30000 ms query timeout gives a 35000 ms bridge limit, so the query can fail
                     // on its own terms first.
                     var queryTimeout = OfficialBrowserTransport.QueryTimeoutMilliseconds(timeoutSeconds);
-                    // Runs inside the browser call. It tags the result with the current query
-                    // version scope and serialises it to JSON, which comes back as the reply's
-                    // Raw.
-                    Func<string> query = delegate
-                    {
-                        var result = OfficialQueryOperation.Query(
-                            context, normalized, kind, "", timeoutSeconds,
-                            options.AccountId, options.CredentialEncrypted);
-                        result["official_query_version"] = OfficialQueryVersionScope.Scope;
-                        return Json.Serialize(result);
-                    };
+                    // The query script is built by the browser call when it dispatches, so the
+                    // granted start time and the expiry are read at sending time; its reply
+                    // comes back as the reply's Raw.
+                    var loop = new LoopState { queryTimeout = queryTimeout, queryArgs = queryArgs };
+                    Func<string> query = loop.BuildScript;
                     reply = null;
                     string bridgeFailure = null;
                     // Only query_bridge_timeout and bridge_failed are caught; every other stop
@@ -461,7 +456,7 @@ namespace PatentRuntime
                     // The stage comes from the matching job item when it is basic, search or fee;
                     // otherwise basic is used.
                     string stage = item != null && new[] { "basic", "search", "fee" }.Contains(item.Stage) ? item.Stage : "basic";
-                    var attempt = await QueryBrowserAsync(context, CnipaClient.NormalizeApplicationNumber(number), stage, settings.RequestTimeoutSeconds, settings, cancel).ConfigureAwait(false);
+                    var attempt = await QueryBrowserWithAccountRouterCoreAsync(context, CnipaClient.NormalizeApplicationNumber(number), stage, settings.RequestTimeoutSeconds, settings, cancel).ConfigureAwait(false);
                     // The same full-success test as the query loop: HTTP 200, service 200 and a
                     // response_received reply.
                     bool verified = attempt.Event != null && attempt.Event.HttpStatus == 200 && attempt.Event.ServiceCode == 200 && new OfficialBrowserReply(attempt.Raw).State == "response_received";
@@ -502,35 +497,13 @@ namespace PatentRuntime
             }
 
             /// <summary>
-            /// Runs the login test off the calling thread with automatic recovery forced on in the
-            /// loaded settings object. It registers a fresh cancellation source through
-            /// AttachCurrent and disposes it afterwards, and forwards progress with 0 as the second
-            /// argument. It returns JSON holding the result state and the data directory.
+            /// Runs the automatic ledger check: AutomaticRunState takes the run's store, input mode,
+            /// host context and UI dispatcher, and its RunAsync returns the problem text, or an
+            /// empty string, once the check, its notice and any ledger windows it opened are done.
             /// </summary>
             private static Task<string> RunAutomaticAsync(PatentStore store, IStepContext context, string input, Dispatcher dispatcher)
             {
-                return Task.Run(async () =>
-                {
-                    var settings = OfficialQuerySettings.Load(store.DataDirectory);
-                    settings.AutoLoginRecovery = true;
-                    var job = OfficialQueryJob.Load(store.DataDirectory);
-                    var diagnostics = new OfficialQueryDiagnostics(store.DataDirectory);
-                    var cancellation = OfficialQueryCancellationRegistry.AttachCurrent(new CancellationTokenSource());
-                    try
-                    {
-                        string result = await TestAutomaticLoginAsync(
-                            context, store, new OfficialLoginRecovery(context, dispatcher),
-                            settings, job,
-                            value => context.ReportProgress(value, 0),
-                            cancellation.Token,
-                            diagnostics).ConfigureAwait(false);
-                        return Json.Serialize(new Dictionary<string, object>
-                        {
-                            { "state", result }, { "data_directory", store.DataDirectory }
-                        });
-                    }
-                    finally { cancellation.Dispose(); }
-                });
+                return new AutomaticRunState { store = store, input = input, context = context, dispatcher = dispatcher }.RunAsync();
             }
         }
         #endregion

@@ -21,8 +21,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Xml.Serialization;
-using Quicker.Public;
-using Quicker.View;
 using Action = System.Action;
 
 namespace PatentRuntime
@@ -597,11 +595,11 @@ namespace PatentRuntime
             internal async Task<OfficialBrowserReply> CheckTimedOutSessionAsync(OfficialRequestContext scope, CancellationToken cancel)
             {
                 scope.ReportStage("login:session_checking");
-                var located = await TargetAsync("locate", scope, cancel, false).ConfigureAwait(false);
+                var located = await ResolveTargetAsync("locate", scope, cancel, false).ConfigureAwait(false);
                 // No browser script runs unless the tab lookup reported "target_selected".
                 if (located != "target_selected")
                     return new OfficialBrowserReply("{\"state\":" + Quote(located) + ",\"requestSent\":false}");
-                var session = await CallAsync(() => OfficialQueryClientJavaScript(),
+                var session = await CallAsync(() => BuildSessionCheckScript(),
                     scope.BrowserSession, false, 5000, scope, cancel, false, false, false, false, true).ConfigureAwait(false);
                 // ServiceCode is null when the member is missing or JSON null. The transport is
                 // marked uncertain when the bridge failed or requestSent was not a real boolean,

@@ -146,7 +146,7 @@ public static partial class ProgramCore
         /// account_type_invalid at the latest, before any click or fill. Earlier checks such as
         /// wrong_page or a verification state can stop them sooner.
         /// </summary>
-        public Task<OfficialHttpResponse> ExecuteLoginOperationAsync(
+        public Task<OfficialBrowserReply> ExecuteLoginOperationAsync(
                OfficialRequestContext scope, string operation, string accountType,
                OfficialLoginCredential? credential, CancellationToken cancellationToken = default)
         {

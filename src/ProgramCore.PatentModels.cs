@@ -95,7 +95,7 @@ namespace PatentRuntime
         }
 
         [Serializable]
-        public sealed class LedgerSavedView
+        public sealed partial class LedgerSavedView
         {
             public string Id { get; set; }
             public string Name { get; set; }
@@ -124,7 +124,7 @@ namespace PatentRuntime
             public override string ToString() { return this.Name; }
         }
 
-        public static class PatentMetadata
+        public static partial class PatentMetadata
         {
             /// <summary>
             /// The fourteen keys that Read and Write understand. Any other key makes Read throw.

@@ -120,7 +120,7 @@ namespace PatentRuntime
                 // even if either step throws.
                 using (ProgramCore.BackupDataGuard.Enter(this.dataDirectory))
                 using (var mutex = new System.Threading.Mutex(false, this.mutexName))
-                { this.Lock(mutex); try { ProgramCore.PatentStore.ValidateBackup(value); this.WriteUnlocked(value); } finally { mutex.ReleaseMutex(); } }
+                { Lock(mutex); try { ProgramCore.PatentStore.ValidateBackup(value); this.WriteUnlocked(value); } finally { mutex.ReleaseMutex(); } }
             }
 
             /// <summary>

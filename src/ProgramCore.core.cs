@@ -5,7 +5,7 @@
  * CreateWindowAsync loads the ledger off the UI thread, builds the window with query delegates,
  * and finishes only after the window closes and its queries are idle. QueryOfficialAsync runs the
  * basic, search and fee stages in order, skipping any stage already completed in the shared
- * request context or still fresh in the ledger. QueryBrowserAsync performs each stage, and
+ * request context or still fresh in the ledger. QueryBrowserWithAccountRouterCoreAsync performs each stage, and
  * QueryOfficialAsync turns most failures into result objects instead of exceptions.
  */
 using System;
@@ -205,7 +205,7 @@ namespace PatentRuntime
                     {
                         try
                         {
-                            await window.WaitForQueryIdleAsync().ConfigureAwait(false);
+                            await window.DrainBackgroundWorkAsync().ConfigureAwait(false);
                             closed.TrySetResult(string.Empty);
                         }
                         catch(Exception ex){closed.TrySetException(ex);}
@@ -242,6 +242,9 @@ namespace PatentRuntime
                     // catch below. There it yields a browser_unavailable result with no diagnostic
                     // event, because scope is null.
                     if(scope==null)throw new InvalidOperationException("缺少HTTP请求调度上下文。");
+                    // Finds this patent's ledger record by its normalized application number.
+                    var filter=new ApplicationNumberFilter{scope=scope,options=options,cancellationToken=cancellationToken,normalized=normalized};
+                    filter.matchPredicate=filter.MatchesApplication;
                     // A non-blank value in either bearer or userType selects the single manual
                     // request.
                     if(!string.IsNullOrWhiteSpace(bearer)||!string.IsNullOrWhiteSpace(userType))
@@ -249,15 +252,12 @@ namespace PatentRuntime
                         if(options.ParallelAccounts)
                             return new CnipaFeeQueryResult{ApplicationNumber=normalized,LoginRecoveryState="account_configuration_invalid",FailureKind=CnipaQueryFailureKind.MissingAuthentication,Message="多账号并行需要各账号自己的浏览器会话，请清空手动认证输入。"};
                         workflowPhase="manual_request";
-                        var started=DateTime.UtcNow;long? interval=null;
-                        var watch=new System.Diagnostics.Stopwatch();
-                        // The callback records the time from start until it fires and restarts the
-                        // stopwatch. If it never fires, duration stays null and RequestSent is
-                        // false.
-                        var manual=await client.QueryAsync(normalized,bearer,userType,null,cancellationToken,timeoutSeconds,delegate
-                        {
-                            interval=(long)(DateTime.UtcNow-started).TotalMilliseconds;watch.Restart();
-                        }).ConfigureAwait(false);
+                        var slot=new ManualQueryState{started=DateTime.UtcNow,watch=new System.Diagnostics.Stopwatch(),matcher=filter};
+                        // The callback waits for the scope's request slot, records the start and
+                        // the interval since the previous request, and starts the stopwatch. If it
+                        // never fires, duration stays null and RequestSent is false.
+                        var manual=await client.QueryAsync(normalized,bearer,userType,null,cancellationToken,timeoutSeconds,slot.WaitForSlot).ConfigureAwait(false);
+                        var started=slot.started;long? interval=slot.interval;var watch=slot.watch;
                         manual.RequestEvents=new List<OfficialQueryDiagnosticEvent>{
                             new OfficialQueryDiagnosticEvent{
                                 EventName="response_received",TransportChannel="manual",TimeUtc=started,JobId=scope.JobId,PatentKey=scope.Key,RequestId=Guid.NewGuid().ToString("N"),Stage="fee",
@@ -273,7 +273,7 @@ namespace PatentRuntime
                     // Without a store, patent is null. Basic is then skipped and the fee request
                     // runs unless the fee stage was already completed.
                     PatentLedger ledger=store==null?null:store.Load();
-                    PatentRecord patent=ledger==null?null:System.Linq.Enumerable.FirstOrDefault(ledger.Patents,p=>string.Equals(p.Number,normalized,StringComparison.OrdinalIgnoreCase));
+                    PatentRecord patent=ledger==null?null:System.Linq.Enumerable.FirstOrDefault(ledger.Patents,filter.matchPredicate);
                     // Basic data is refreshed only for a patent already in the ledger, and never
                     // in fees-only mode.
                     bool basicNeeded=!options.FeesOnly&&patent!=null&&!scope.CompletedStages.Contains("basic")
@@ -289,7 +289,7 @@ namespace PatentRuntime
                     if(basicNeeded)
                     {
                         workflowPhase="basic_request";
-                        BrowserAttempt job=await QueryBrowserAsync(context,normalized,"basic",timeoutSeconds,options,cancellationToken).ConfigureAwait(false);
+                        BrowserAttempt job=await QueryBrowserWithAccountRouterCoreAsync(context,normalized,"basic",timeoutSeconds,options,cancellationToken).ConfigureAwait(false);
                         workflowPhase="basic_parse";
                         CnipaBasicInfoResult basic=CnipaBasicInfo.Parse(normalized,job.Raw,false,options.TraceApplicantChanges);
                         workflowPhase="basic_write";
@@ -320,7 +320,7 @@ namespace PatentRuntime
                     if(!options.FeesOnly&&((!hasTitle)||needGrantDate)&&!scope.CompletedStages.Contains("search"))
                     {
                         workflowPhase="search_request";
-                        BrowserAttempt searchJob=await QueryBrowserAsync(context,normalized,"search",timeoutSeconds,options,cancellationToken).ConfigureAwait(false);
+                        BrowserAttempt searchJob=await QueryBrowserWithAccountRouterCoreAsync(context,normalized,"search",timeoutSeconds,options,cancellationToken).ConfigureAwait(false);
                         workflowPhase="search_parse";
                         CnipaBasicInfoResult search=CnipaBasicInfo.Parse(normalized,searchJob.Raw,true,true);
                         workflowPhase="search_write";
@@ -328,13 +328,9 @@ namespace PatentRuntime
                         catch{scope.Record(searchJob.Event,search.Success?"ok":"failed","failed");throw;}
                         if(search.Success)scope.SavedStage("search");
                         applied|=search.Success;partial|=!search.Success;
-                        // A search failure writes its reason only when the record has no error
-                        // yet, so an earlier error is kept.
-                        if(!search.Success)store.Update(delegate(PatentLedger errorLedger)
-                        {
-                            PatentRecord errorPatent=System.Linq.Enumerable.FirstOrDefault(errorLedger.Patents,p=>string.Equals(p.Number,normalized,StringComparison.OrdinalIgnoreCase));
-                            if(errorPatent!=null&&string.IsNullOrWhiteSpace(errorPatent.Error))errorPatent.Error=search.FailureReason;
-                        });
+                        // A search failure marks the record's basic info as failed with its reason
+                        // only when the record still has no title.
+                        if(!search.Success)store.Update(new BasicInfoLookup{search=search,Filter=filter}.MarkBasicInfoFailed);
                         if(changed!=null)changed();
                         CnipaFeeQueryResult searchEnvelope=client.ParseBrowserEnvelope(normalized,searchJob.Raw,cancellationToken);
                         searchEnvelope.RequestEvents=new List<OfficialQueryDiagnosticEvent>{searchJob.Event};
@@ -353,14 +349,14 @@ namespace PatentRuntime
                         return new CnipaFeeQueryResult{Success=true,CacheOnly=true,DataApplied=applied,PartialInformation=partial,ApplicationNumber=normalized,QueriedAtUtc=DateTime.UtcNow};
                     }
                     workflowPhase="fee_request";
-                    BrowserAttempt feeJob=await QueryBrowserAsync(context,normalized,"fee",timeoutSeconds,options,cancellationToken).ConfigureAwait(false);
+                    BrowserAttempt feeJob=await QueryBrowserWithAccountRouterCoreAsync(context,normalized,"fee",timeoutSeconds,options,cancellationToken).ConfigureAwait(false);
                     workflowPhase="fee_parse";
                     CnipaFeeQueryResult parsed=client.ParseBrowserEnvelope(normalized,feeJob.Raw,cancellationToken);
                     if(store!=null)
                     {
                         // Reloads the ledger so the flags below see basic data written by the
                         // stages above.
-                        PatentRecord local=System.Linq.Enumerable.FirstOrDefault(store.Load().Patents,p=>string.Equals(p.Number,normalized,StringComparison.OrdinalIgnoreCase));
+                        PatentRecord local=System.Linq.Enumerable.FirstOrDefault(store.Load().Patents,filter.matchPredicate);
                         // Confirmed only if basic data was verified within BasicInfoRefreshDays.
                         // For example, data verified 3 days ago with a 7-day window counts; data
                         // verified 8 days ago does not.
@@ -446,120 +442,6 @@ namespace PatentRuntime
                     &&!scope.UnknownTransport
                     &&(options.AutoLoginRecovery||scope.ExplicitLoginRetry||scope.RecheckAuthenticationOnly)
                     &&(scope.BrowserSession==null||scope.BrowserSession.EnvironmentKnown);
-            }
-            /// <summary>
-            /// A 360 browser with no profile path is first tried through a directly managed
-            /// process; otherwise the general browser job runs. Either way the stage is claimed on
-            /// the scope before anything else.
-            /// </summary>
-            async static Task<BrowserAttempt> QueryBrowserAsync(IStepContext context,string normalized,string kind,int timeoutSeconds,OfficialQuerySettings options,CancellationToken cancel)
-            {
-                var scope=options.RequestContext;scope.Claim(kind);
-                // Builds the same query string as the general path below, but takes its code from
-                // PathForCode. Only "&" is escaped in job, patent and account, while key is fully
-                // URI-escaped.
-                Func<int,string> headerUrl=delegate(int code)
-                {
-                    return normalized+"?code="+code.ToString(System.Globalization.CultureInfo.InvariantCulture)
-                        +"&job="+scope.JobId.Replace("&","%26")+"&key="+Uri.EscapeDataString(scope.Key)
-                        +"&patent="+(normalized+"|"+kind.ToUpperInvariant()).Replace("&","%26")
-                        +"&account="+scope.AccountId.Replace("&","%26")
-                        +"&alive="+scope.AuthenticationRecheckHappened.ToString().ToLowerInvariant()
-                        +"&queried="+scope.QueriedOnline.ToString().ToLowerInvariant();
-                };
-                OfficialRunWindow immediateWindow=null;
-                if(options.BrowserKind=="360"&&string.IsNullOrWhiteSpace(options.BrowserProfilePath))
-                    try
-                    {
-                        immediateWindow=new OfficialRunWindow(System.Security.Principal.WindowsIdentity.GetCurrent().User.Value,scope.EnvironmentId);
-                        // Allows two attempts. The second runs only when the first fails with
-                        // "load_status_unknown" on a process this call did not start.
-                        for(int earlyAccountStart=0;earlyAccountStart<2;earlyAccountStart+=1)
-                        {
-                            ProgramCore.BrowserAppLaunchInfo immediateLaunch=scope.PrepareLaunchForRequest;
-                            bool immediateStarted=false;
-                            try
-                            {
-                                ProgramCore.ManagedBrowserProcess immediate=scope.ManagedBrowserProcess;
-                                // A recorded process that fails the match is dropped. If an
-                                // account environment is set, the loop then exits to the general
-                                // path.
-                                if(immediate!=null&&!immediate.Matches(scope.ManagedBrowserProcess,scope.ManagedUserDataDirectory,options.BrowserExecutablePath))
-                                    immediate=null;
-                                if(immediate==null&&scope.AccountEnvironment.Trim().Length>0)
-                                    break;
-                                if(immediate==null)
-                                {scope.PreparedLaunchUntrustedSourcePid.NewPidForImmediateIdentityCheck=-1;
-                                    var immediateStart=await ProgramCore.ManagedBrowserProcess.StartAndAttachAsync(scope.EnvironmentId,"360",options.BrowserExecutablePath,scope.ActionDirectory,timeoutSeconds,scope.CallerIsBackgroundElevated,cancel,immediateWindow,immediateLaunch,scope.PreparedLaunchUntrustedSourcePid).ConfigureAwait(false);
-                                    immediateStarted=true;
-                                    immediate=immediateStart.Process;
-                                }
-                                else if(!immediate.MatchesLaunch(immediateLaunch))
-                                    throw new OfficialSchedulerWriteException();
-                                // A process started here is disposed if cancellation arrives
-                                // before the request, and the run becomes a pause.
-                                if(cancel.IsCancellationRequested)
-                                {
-                                    if(immediateStarted)immediate.Dispose();
-                                    throw new OfficialPauseBeforeRequestException();
-                                }
-                                bool cancellationScopeDisposed=false;
-                                // The flag is set once the page source has returned, so a late
-                                // cancellation no longer calls Cancel on the process.
-                                using(var request=cancel.Register(delegate{if(!cancellationScopeDisposed)immediate.Cancel();}))
-                                {
-                                    scope.AttachManagedBrowser(immediate);
-                                    OfficialQueryState immediateState=new ProgramCore.OfficialQueryStateStore(scope.ActionDirectory).Load();
-                                    // Falls back to a normalised profile built from settings when
-                                    // the scope's account id is not listed.
-                                    OfficialAccountProfile immediateAccount=OfficialAccountProfile.List(immediateState).FirstOrDefault(p=>p.Id==scope.AccountId)??OfficialAccountProfile.Normalize(null,immediateState.Settings);
-                                    string immediateLocation=OfficialAccountProfile.BrowserLocation(immediateAccount);
-                                    string immediateCookiePath=System.IO.Path.Combine(immediateLocation,"Default","Network","Cookies");
-                                    var immediateCookieIdentity=new FileInfo(immediateCookiePath).Exists?ProgramCore.OfficialCookieDatabase.Identity(immediateCookiePath):null;
-                                    // The request goes ahead only if the cookie file's size,
-                                    // timestamp and hash match the process's recorded values, and
-                                    // a process with the same pid and start time still exists.
-                                    // Checking the start time keeps a reused pid from passing.
-                                    if(immediateCookieIdentity==null||immediate.CookieLength!=immediateCookieIdentity.Size||immediate.CookieTicks!=immediateCookieIdentity.Utc.Ticks||!string.Equals(immediate.CookieHash,immediateCookieIdentity.Hash,StringComparison.Ordinal)
-                                        ||!System.Diagnostics.Process.GetProcesses().Any(handle=>handle.Id==immediate.Pid&&OfficialAccountProfile.ProcessStarted(handle)==immediate.Started))
-                                        throw new ProgramCore.OfficialPauseBeforeRequestException();
-                                    string source=await immediate.GetPageSourceAsync(headerUrl(OfficialRequestContext.PathForCode(kind,1)),timeoutSeconds,cancel).ConfigureAwait(false);
-                                    cancellationScopeDisposed=true;
-                                    scope.ScheduledSourceHasBrowserHeaders=false;
-                                    return new BrowserAttempt{RequestedStage=kind,Raw=source,Event=scope.Diagnose("response_received","888","","",600)};
-                                }
-                            }
-                            catch(InvalidOperationException ex)
-                            {
-                                // Once this call has started a process, any
-                                // InvalidOperationException becomes a pause instead of a retry.
-                                if(immediateStarted)throw new OfficialPauseBeforeRequestException();
-                                if(!string.Equals(ex.Message,"load_status_unknown",StringComparison.Ordinal))throw;
-                                if(earlyAccountStart==0)continue;
-                                throw new OfficialPauseBeforeRequestException();
-                            }
-                        }
-                    }
-                    finally{immediateWindow.Dispose();}
-                // The general browser path starts here, and a cancelled token turns into a pause
-                // before any request.
-                if(cancel.IsCancellationRequested)
-                    throw new OfficialPauseBeforeRequestException();
-                ProgramCore.OfficialQueryState pageState=new ProgramCore.OfficialQueryStateStore(scope.ActionDirectory).Load();
-                string manualLocation=OfficialAccountProfile.BrowserLocation(OfficialAccountProfile.Normalize(null,pageState.Settings));
-                // Throws the scheduler write exception unless cancellation was requested or the
-                // identity check returns true.
-                if(!(cancel.IsCancellationRequested||ProgramCore.OfficialLoginStates.CodeHasOpaqueDedicatedDatabaseIdentityBefore(ProgramCore.OfficialCredential.Resolve(options.BrowserKind,manualLocation,options.BrowserProfilePath,"Default","")
-                    .Resolve(scope.DedicatedCheckoutRevision,cancel),scope)))
-                    throw new OfficialSchedulerWriteException();
-                // Stage codes: basic is 1, search is 2 and every other kind is 3.
-                string url=normalized+"?code="+(kind=="basic"?1:kind=="search"?2:3)
-                    +"&job="+scope.JobId.Replace("&","%26")+"&key="+Uri.EscapeDataString(scope.Key)
-                    +"&patent="+(normalized+"|"+kind.ToUpperInvariant()).Replace("&","%26")
-                    +"&account="+scope.AccountId.Replace("&","%26")
-                    +"&alive="+scope.AuthenticationRecheckHappened.ToString().ToLowerInvariant()
-                    +"&queried="+scope.QueriedOnline.ToString().ToLowerInvariant();
-                return new BrowserAttempt{RequestedStage=kind,Raw=await ActionEntry.RunBrowserJobAsync(context,url,timeoutSeconds,options,cancel).ConfigureAwait(false)};
             }
         }
     }

@@ -48,7 +48,7 @@ namespace PatentRuntime {
         /// empty.
         /// </summary>
         [Serializable]
-        public sealed class PatentRecord {
+        public sealed partial class PatentRecord {
             public string ApplicationNumber { get; set; }
             public string Title { get; set; }
             public string PatentType { get; set; }
