@@ -105,15 +105,6 @@ namespace PatentRuntime
             }
 
             /// <summary>
-            /// Marks the start of one query stage before the browser is prepared, so a timeout
-            /// recovery and the query-wait stage name the stage being queried.
-            /// </summary>
-            public void Claim(string kind)
-            {
-                if (kind == "basic" || kind == "search" || kind == "fee") QueryStage = kind;
-            }
-
-            /// <summary>
             /// Records a stage answered from the ledger without a request.
             /// </summary>
             public void Cache(string stage)

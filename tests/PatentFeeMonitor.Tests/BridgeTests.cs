@@ -86,6 +86,36 @@ namespace PatentFeeMonitor.Tests
         }
 
         [Fact]
+        public async Task QueryBridgeFailureGetsOneSessionCheckedRetryThenStopsWithBridgeFailed()
+        {
+            var seen = new List<string>();
+            var host = Host((name, args) =>
+            {
+                string script = (string)args["script"], world = (string)args["world"];
+                lock (seen) seen.Add(name == "查询官网费用(浏览器会话)" ? "query" : script.Contains("browser_connection_ready") ? "probe" : world == "user_script" ? "session_check" : world);
+                if (name == "查询官网费用(浏览器会话)") throw new InvalidOperationException("sub-program failed");
+                if (script.Contains("browser_connection_ready")) return Answer("{\"state\":\"browser_connection_ready\",\"requestSent\":false}");
+                if (world == "user_script") return Answer("{\"state\":\"session_check_ready\",\"requestSent\":true,\"httpStatus\":200,\"serviceCode\":200}");
+                return new Dictionary<string, object>
+                {
+                    { "response", "{\"state\":\"target_selected\",\"tabId\":\"7\",\"windowId\":\"3\",\"cookieStoreId\":\"0\",\"pageKind\":\"list\",\"requestSent\":false}" },
+                    { "environment", "工作" }
+                };
+            });
+            new ProgramCore.OfficialQueryStateStore(folder).Update(s =>
+            {
+                s.Accounts = new List<ProgramCore.OfficialAccountProfile> { new ProgramCore.OfficialAccountProfile { Environment = "工作" } };
+                s.Settings.RequestGapSeconds = 0;
+            }, false, false);
+
+            var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => ProgramCore.ActionEntry.ExtractApplicantAsync(
+                host, new ProgramCore.PatentStore(folder), new ProgramCore.OfficialLoginRecovery(host, folder), "某公司", 1, 1, page => { }, CancellationToken.None));
+
+            Assert.Contains("bridge_failed", failure.Message);
+            Assert.Equal(new[] { "probe", "background", "query", "background", "session_check", "probe", "background", "query" }, seen);
+        }
+
+        [Fact]
         public async Task QueryTimeoutLeavesTransportUnknownAndBlocksTheNextQuery()
         {
             var release = new ManualResetEventSlim();
@@ -95,8 +125,11 @@ namespace PatentFeeMonitor.Tests
                 return Answer("{\"state\":\"response_received\",\"requestSent\":true,\"httpStatus\":200,\"serviceCode\":200}");
             });
             var transport = new ProgramCore.OfficialBrowserTransport(host);
-            var scope = Scope();
-            scope.AccountId = "legacy";
+            // Pending queries are kept per browser account for the whole process; this test's
+            // own environment keeps other tests' queries out of its way.
+            string environment = Guid.NewGuid().ToString("N");
+            Func<ProgramCore.OfficialRequestContext> account = () => { var made = Scope(); made.AccountEnvironment = environment; return made; };
+            var scope = account();
 
             var timeout = await Assert.ThrowsAsync<ProgramCore.OfficialLoginStoppedException>(() =>
                 transport.CallAsync(() => "slow", null, false, 200, scope, CancellationToken.None, true, false, false, true, false));
@@ -106,7 +139,7 @@ namespace PatentFeeMonitor.Tests
             // The lost query still runs in the host: another query for the same browser account
             // and a timeout recovery both wait for it.
             var busy = await Assert.ThrowsAsync<ProgramCore.OfficialLoginStoppedException>(() =>
-                transport.CallAsync(() => "next", null, false, 5000, Scope(), CancellationToken.None, true, false, false, true, false));
+                transport.CallAsync(() => "next", null, false, 5000, account(), CancellationToken.None, true, false, false, true, false));
             Assert.Equal("query_bridge_busy", busy.State);
             Assert.False(transport.BeginTimeoutRecovery(scope));
 
@@ -114,7 +147,7 @@ namespace PatentFeeMonitor.Tests
             ProgramCore.OfficialBrowserReply reply = null;
             for (int attempt = 0; reply == null; attempt++)
             {
-                try { reply = await transport.CallAsync(() => "next", null, false, 5000, Scope(), CancellationToken.None, true, false, false, true, false); }
+                try { reply = await transport.CallAsync(() => "next", null, false, 5000, account(), CancellationToken.None, true, false, false, true, false); }
                 catch (ProgramCore.OfficialLoginStoppedException stop) when (stop.State == "query_bridge_busy" && attempt < 40) { await Task.Delay(50); }
             }
             Assert.Equal("response_received", reply.State);
@@ -148,20 +181,24 @@ namespace PatentFeeMonitor.Tests
             scope.LoginRecovery = recovery;
             scope.StartDefaultBrowser = () => false;
 
-            string state = await recovery.RecoverAsync(scope, CancellationToken.None, false);
-
-            Assert.Equal("query_candidate_ready", state);
-            Assert.Equal(new[] { "prepare_login", "inspect", "query_authorize", "inspect" }, seen);
-            Assert.Equal(7, scope.BrowserSession.TabId);
-            // Another account waits for the login turn until this scope releases it.
             var other = Scope();
-            var waiting = ProgramCore.OfficialLoginRecovery.EnsureLoginTurnAsync(other, CancellationToken.None);
-            await Task.Delay(300);
-            Assert.False(waiting.IsCompleted);
-            Assert.Equal("login_queued", other.LastLoginState);
-            scope.ReleaseLoginTurn();
-            await waiting;
-            other.ReleaseLoginTurn();
+            var stopWaiting = new CancellationTokenSource();
+            try
+            {
+                string state = await recovery.RecoverAsync(scope, CancellationToken.None, false);
+
+                Assert.Equal("query_candidate_ready", state);
+                Assert.Equal(new[] { "prepare_login", "inspect", "query_authorize", "inspect" }, seen);
+                Assert.Equal(7, scope.BrowserSession.TabId);
+                // Another account waits for the login turn until this scope releases it.
+                var waiting = ProgramCore.OfficialLoginRecovery.EnsureLoginTurnAsync(other, stopWaiting.Token);
+                await Task.Delay(300);
+                Assert.False(waiting.IsCompleted);
+                Assert.Equal("login_queued", other.LastLoginState);
+                scope.ReleaseLoginTurn();
+                await waiting;
+            }
+            finally { stopWaiting.Cancel(); scope.ReleaseLoginTurn(); other.ReleaseLoginTurn(); }
         }
 
         [Fact]
