@@ -90,7 +90,6 @@ namespace PatentRuntime
             public string Number { get; set; }
             public bool Success { get; set; }
             public string Error { get; set; }
-            public string FailureReason { get { return Error; } }
             public IDictionary<string, string> Fields { get; private set; }
             public bool GrantDateChecked { get; set; }
             public bool InventorsChecked { get; set; }

@@ -1,8 +1,7 @@
 /*
  * Members of the ledger model that the window and the query workflow read but the stored XML
- * does not carry: a record's normalized number, its basic-info error under the short name, the
- * date of its last recorded payment, the type implied by an application number, a saved view's
- * time stamp, a stored path resolved for reading, and the hash helper the receipt pipeline uses.
+ * does not carry: the date of a record's last recorded payment, the type implied by an
+ * application number, a saved view's time stamp, a stored path resolved for reading, and the hash helper the receipt pipeline uses.
  */
 using System;
 using System.Collections.Generic;
@@ -17,14 +16,6 @@ namespace PatentRuntime
     {
         public sealed partial class PatentRecord
         {
-            /// <summary>The application number as PatentStore.NormalizeApplicationNumber gives it; not stored.</summary>
-            [XmlIgnore]
-            public string Number { get { return PatentStore.NormalizeApplicationNumber(ApplicationNumber); } }
-
-            /// <summary>The basic-info error, under the name the query workflow uses; not stored twice.</summary>
-            [XmlIgnore]
-            public string Error { get { return BasicInfoError; } set { BasicInfoError = value ?? ""; } }
-
             /// <summary>The newest payment date among fees of kind paid, as the ledger row shows it; null when none.</summary>
             [XmlIgnore]
             public DateTime? LastPaidAtUtc

@@ -34,8 +34,8 @@ namespace PatentFeeMonitor.Tests
         {
             store.Update(l => { l.Patents.Add(new PatentRecord { ApplicationNumber = "CN 202010123456.7", Title = "旧名称" }); l.Patents.Add(new PatentRecord { ApplicationNumber = "2021201234568" }); });
             var baseline = new Dictionary<string, string> { { "Title", "旧名称" }, { "Owner", "" } };
-            store.Update(l => PatentMetadata.ApplyManualEdits(l.Patents.Single(p => p.Number == Number), "202010123456.7", Number, baseline, new Dictionary<string, string> { { "Title", "新名称" }, { "Owner", "甲公司" } }));
-            store.Update(l => l.Patents.RemoveAll(p => p.Number == "2021201234568"));
+            store.Update(l => PatentMetadata.ApplyManualEdits(l.Patents.Single(p => PatentStore.NormalizeApplicationNumber(p.ApplicationNumber) == Number), "202010123456.7", Number, baseline, new Dictionary<string, string> { { "Title", "新名称" }, { "Owner", "甲公司" } }));
+            store.Update(l => l.Patents.RemoveAll(p => PatentStore.NormalizeApplicationNumber(p.ApplicationNumber) == "2021201234568"));
 
             var ledger = new PatentStore(folder).Load();
             var record = Assert.Single(ledger.Patents);
@@ -190,7 +190,6 @@ namespace PatentFeeMonitor.Tests
 
             var other = CnipaBasicInfo.Parse(Number, Envelope(data.Replace(Number, "2020101234568")), false);
             Assert.False(other.Success);
-            Assert.Equal(other.Error, other.FailureReason);
             Assert.Contains("不匹配", other.Error);
         }
 
