@@ -201,13 +201,12 @@ namespace PatentRuntime
             }
 
             /// <summary>
-            /// A frozen list page could not be replaced. The replacement itself sends nothing, so
-            /// the target counts as unsent unless a query or a login submit already went out; that
-            /// lets the coordinator suspend only this account's connection.
+            /// A frozen list page could not be replaced. TargetReadinessUnsent is left as the
+            /// target resolution set it: cleared when the replacement began, so a failed
+            /// replacement does not report an unsent target.
             /// </summary>
             internal static string ReplacementFailed(OfficialRequestContext scope)
             {
-                scope.TargetReadinessUnsent = !scope.UnknownTransport && !scope.LoginMutationDispatched;
                 scope.LoginEvent("target_page_replacement_failed", "target_replacement", null, null, OperationSubprogram);
                 return "target_page_replacement_failed";
             }

@@ -139,7 +139,6 @@ namespace PatentRuntime
                 if (!scanner.TryGetMember(root, "code", out code) || code.Kind != 'n' || !TryParseInt32Value(scanner.Slice(code), out serviceCode))
                     throw new FormatException("官网响应缺少业务代码");
                 result.ServiceCode = serviceCode;
-                result.QueryStage = "parse";
                 if (serviceCode == 401) return Fail(result, CnipaQueryFailureKind.AuthenticationExpired, "官网登录已失效，请重新登录");
                 if (serviceCode == 403) return Fail(result, CnipaQueryFailureKind.AccessRejected, "官网拒绝访问");
                 if (serviceCode == 429) return Fail(result, CnipaQueryFailureKind.RateLimited, "官网限制访问频率，请稍后再试");

@@ -67,7 +67,7 @@ namespace PatentRuntime
                     bool penalty = IsLateFee(feeType);
                     decimal? amount = row.Amount(Field.Amount);
                     DateTime? paidOn = row.Date(Field.PaymentDate);
-                    if (feeType.Length == 0 || !paidOn.HasValue || (!penalty && year <= 0)) { row.Refuse("缺少费用种类、年度或缴费日期"); continue; }
+                    if (feeType.Length == 0 || !paidOn.HasValue || (!penalty && IsAnnualFee(feeType) && year <= 0)) { row.Refuse("缺少费用种类、年度或缴费日期"); continue; }
                     var fee = NewFee(row, penalty ? "penalty_paid" : "paid", feeType, year, amount, observed);
                     fee.PaymentDate = paidOn;
                     if (!ids.Add(fee.OfficialRecordId)) continue;
@@ -85,7 +85,7 @@ namespace PatentRuntime
                     decimal? amount = row.Amount(Field.Amount);
                     DateTime? due = row.Date(Field.DueDate);
                     // Evaluate drops payables without a due date, so such a row cannot be mapped.
-                    if (feeType.Length == 0 || !due.HasValue || (!penalty && year <= 0)) { row.Refuse("缺少费用种类、年度或截止日"); continue; }
+                    if (feeType.Length == 0 || !due.HasValue || (!penalty && IsAnnualFee(feeType) && year <= 0)) { row.Refuse("缺少费用种类、年度或截止日"); continue; }
                     string state = row.Text(Field.State);
                     bool insufficient = state.Contains("费不足");
                     bool settled = !insufficient && state.Contains("费足");

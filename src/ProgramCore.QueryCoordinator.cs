@@ -89,8 +89,7 @@ namespace PatentRuntime
             }
 
             /// <summary>
-            /// The job most recently published by this coordinator, or null before the first
-            /// publish.
+            /// The job most recently published or read by GetProgress, or null before either.
             /// </summary>
             public OfficialQueryJob LatestJob { get { return latestJob; } }
 

@@ -109,6 +109,11 @@ namespace PatentRuntime
                 Grid.SetColumn(_headerTools, 1);
                 _ledgerHeader.Children.Add(_headerTools);
                 _headerTools.Children.Add(BuildLikeArea());
+                // LikeAsync shows its failures here, beside the like button.
+                _likeError.FontSize = 11.5; _likeError.VerticalAlignment = VerticalAlignment.Center; _likeError.Margin = new Thickness(6, 0, 8, 0);
+                _likeError.SetResourceReference(TextBlock.ForegroundProperty, "Danger");
+                _likeError.Visibility = Visibility.Collapsed;
+                _headerTools.Children.Add(_likeError);
                 _headerTools.Children.Add(BuildSmartQueryButton());
                 _headerTools.Children.Add(ToolMenu("导入导出", menu =>
                 {

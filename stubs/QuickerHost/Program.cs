@@ -123,7 +123,6 @@ namespace QuickerHost
                 case "观察官网手动费用请求":
                 case "官网浏览器操作(安全)":
                 case "查询官网费用(浏览器会话)":
-                case "调用本机专利登录":
                     return new Dictionary<string, object> { { "response", "[" + Disconnected + "]" } };
                 case "点赞本动作(动作内副本)":
                     return new Dictionary<string, object> { { "supported", false }, { "hidden", false }, { "rtn", "" } };

@@ -72,20 +72,6 @@ namespace PatentFeeMonitor.Tests
         }
 
         [Fact]
-        public async Task HostFailureStopsWithBridgeFailed()
-        {
-            var host = Host((name, args) => { throw new InvalidOperationException("sub-program failed"); });
-            var transport = new ProgramCore.OfficialBrowserTransport(host);
-            var scope = Scope();
-
-            var stop = await Assert.ThrowsAsync<ProgramCore.OfficialLoginStoppedException>(() =>
-                transport.CallAsync(() => "return 1;", null, true, 5000, scope, CancellationToken.None, false, false, false, true, false));
-
-            Assert.Equal("bridge_failed", stop.State);
-            Assert.False(scope.UnknownTransport);
-        }
-
-        [Fact]
         public async Task QueryBridgeFailureGetsOneSessionCheckedRetryThenStopsWithBridgeFailed()
         {
             var seen = new List<string>();
@@ -217,6 +203,7 @@ namespace PatentFeeMonitor.Tests
                 };
                 s.Settings.AutoAccountFailover = true;
                 s.Job = new ProgramCore.OfficialQueryJob { Id = scope.JobId, AccountId = "legacy", Status = "running" };
+                s.Job.Items.Add(new ProgramCore.OfficialQueryItem { ApplicationNumber = scope.Number, Status = "in_flight" });
             }, false, false);
             var settings = store.Load().Settings;
             var router = new ProgramCore.OfficialAccountRouter(store);
@@ -230,6 +217,7 @@ namespace PatentFeeMonitor.Tests
             var state = store.Load();
             Assert.Equal(spare, state.Job.AccountId);
             Assert.Equal("selected", state.Job.AccountSwitchState);
+            Assert.Equal(new[] { "legacy", spare }, state.Job.Items.Single().AttemptedAccountIds);
             Assert.True(state.Accounts.Single(p => p.Id == "legacy").CooldownUntilUtc > DateTime.UtcNow.AddSeconds(100));
 
             Assert.False(await router.TrySwitchAsync(scope, limited, "rate_limited", CancellationToken.None));

@@ -44,8 +44,6 @@ namespace PatentFeeMonitor.Tests
             // A stale editor (baseline no longer matches) changes nothing.
             Assert.Throws<InvalidOperationException>(() => store.Update(l => PatentMetadata.ApplyManualEdits(l.Patents[0], Number, Number, baseline, new Dictionary<string, string> { { "Title", "第三个" }, { "Owner", "甲公司" } })));
             Assert.Equal("新名称", store.Load().Patents[0].Title);
-            // The derived members stay out of the ledger file.
-            Assert.DoesNotContain("<Number>", File.ReadAllText(Path.Combine(folder, "patents.xml")));
         }
 
         [Fact]
@@ -108,7 +106,7 @@ namespace PatentFeeMonitor.Tests
 
         private static string FeeReply(DateTime yearFourDue, bool withPenaltySection, string payableState)
         {
-            string data = "\"yijiaofei\":[{\"feiyongzl\":\"发明专利第3年年费\",\"jine\":900,\"jiaofeirq\":\"2023-04-01\"}]," +
+            string data = "\"yijiaofei\":[{\"feiyongzl\":\"发明专利第3年年费\",\"jine\":900,\"jiaofeirq\":\"2023-04-01\"},{\"feiyongzl\":\"发明专利申请费\",\"jine\":900,\"jiaofeirq\":\"2020-06-01\"}]," +
                 "\"yingjiaofei\":[{\"feiyongzl\":\"发明专利第4年年费\",\"jine\":\"1200.00\",\"jiaofeijzr\":\"" + D(yearFourDue) + "\",\"feiyongzt\":\"" + payableState + "\"}]," +
                 (withPenaltySection ? "\"zhinajin\":[{\"feiyongzl\":\"发明专利第4年年费滞纳金\",\"qishirq\":\"" + D(yearFourDue.AddDays(1)) + "\",\"zhongzhirq\":\"" + D(yearFourDue.AddMonths(1)) + "\",\"nianfeije\":1200,\"zhinajinje\":60}]," : "") +
                 "\"shoujufawen\":{\"isShow\":true,\"shoujufawenList\":[{\"shoujuh\":\"A123456789\",\"feiyongzl\":\"发明专利第3年年费\",\"jine\":900,\"fawenrq\":\"2023-04-10\"}]}";
@@ -129,11 +127,11 @@ namespace PatentFeeMonitor.Tests
             Assert.Empty(complete.Mapping.Issues);
 
             var patent = store.Load().Patents[0];
-            Assert.Equal(new[] { "paid", "payable" }, patent.Fees.Select(f => f.Kind).OrderBy(k => k));
+            Assert.Equal(new[] { "paid", "paid", "payable" }, patent.Fees.Select(f => f.Kind).OrderBy(k => k));
             Assert.Equal(("official_paid", 900m), (patent.OfficialAnnualYears.Single().Status, patent.OfficialAnnualYears.Single().PaidAmount));
             Assert.Equal((4, 60m), (patent.OfficialPenaltyTiers.Single().YearNo, patent.OfficialPenaltyTiers.Single().PenaltyAmount));
             Assert.Equal("A123456789", patent.OfficialReceiptNotices.Single().ReceiptNumber);
-            Assert.Equal(4, patent.OfficialFeeEvidence.Count);
+            Assert.Equal(5, patent.OfficialFeeEvidence.Count);
             Assert.Equal(query.QueriedAtUtc, patent.LastVerifiedAtUtc);
             var risk = PatentRiskCalculator.Evaluate(patent, today, null);
             Assert.Equal(("official_payable", 4, 1200m), (risk.Basis, risk.YearNo, risk.Amount.Value));

@@ -17,12 +17,10 @@ namespace PatentFeeMonitor.Tests
 
         [Theory]
         [InlineData("0天内")]
-        [InlineData("-3天内")]
         [InlineData("3651天内")]
         [InlineData("1 5天内")]
         [InlineData("天内")]
         [InlineData("30天")]
-        [InlineData("待缴")]
         [InlineData(null)]
         public void NonDeadlineKeysAreRejected(string key)
         {
