@@ -136,37 +136,30 @@ namespace PatentRuntime
             /// Creates the job and runs it to its end under the worker lock. A job that the
             /// policy created already completed returns at once from the loop.
             /// </summary>
-            public async Task<OfficialQueryProgress> StartAsync(OfficialQueryMode mode, string[] applicationNumbers, bool force, bool retryFailures, bool? feesOnly = null)
+            public Task<OfficialQueryProgress> StartAsync(OfficialQueryMode mode, string[] applicationNumbers, bool force, bool retryFailures, bool? feesOnly = null)
             {
-                FileStream workerLock = BeginRun("start", null, mode, force);
-                try
-                {
-                    OfficialQueryState state = await Task.Run(() => CreateJobCore(mode, applicationNumbers, force, retryFailures, feesOnly)).ConfigureAwait(false);
-                    Publish(state);
-                    return await RunLoopAsync(state.Job.Id).ConfigureAwait(false);
-                }
-                catch (Exception exception)
-                {
-                    RecordRunException(exception);
-                    throw;
-                }
-                finally
-                {
-                    EndRun(workerLock);
-                }
+                return RunPreparedAsync(BeginRun("start", null, mode, force), () => CreateJobCore(mode, applicationNumbers, force, retryFailures, feesOnly));
             }
 
             /// <summary>
             /// The automatic run either resumes the stored job in the background, when
             /// CanResumeInBackground allowed it, or starts the smart (due) check of the ledger.
             /// </summary>
-            public async Task<OfficialQueryProgress> RunInBackgroundAsync(bool resume)
+            public Task<OfficialQueryProgress> RunInBackgroundAsync(bool resume)
             {
-                if (!resume) return await StartAsync(OfficialQueryMode.Due, null, false, false).ConfigureAwait(false);
-                FileStream workerLock = BeginRun("resume", false);
+                if (!resume) return StartAsync(OfficialQueryMode.Due, null, false, false);
+                return RunPreparedAsync(BeginRun("resume", false), () => PrepareResumeCore(false, true));
+            }
+
+            /// <summary>
+            /// Prepares the job's state off the caller's thread, publishes it and runs the queue,
+            /// all under the worker lock taken by BeginRun, which is released when the run ends.
+            /// </summary>
+            private async Task<OfficialQueryProgress> RunPreparedAsync(FileStream workerLock, Func<OfficialQueryState> prepare)
+            {
                 try
                 {
-                    OfficialQueryState state = await Task.Run(() => PrepareResumeCore(false, true)).ConfigureAwait(false);
+                    OfficialQueryState state = await Task.Run(prepare).ConfigureAwait(false);
                     Publish(state);
                     return await RunLoopAsync(state.Job.Id).ConfigureAwait(false);
                 }
