@@ -64,9 +64,22 @@ namespace PatentRuntime
             /// <summary>
             /// Logs the scope's account in and returns query_candidate_ready, or the state that
             /// stops the login. With submit false no credential is read or filled, so a login form
-            /// ends as login_page.
+            /// ends as login_page. A stop for manual or slider verification leaves the login tab to
+            /// the user and starts watch_login on it, so that the next query follows the query tab
+            /// the site opens from it; the watch's own result is ignored.
             /// </summary>
             public async Task<string> RecoverAsync(OfficialRequestContext scope, CancellationToken cancel, bool submit)
+            {
+                string state = await LoginAsync(scope, cancel, submit).ConfigureAwait(false);
+                if (state == "manual_verification" || state == "slider_verification")
+                {
+                    try { await Browser.ResolveTargetAsync("watch_login", scope, cancel, false).ConfigureAwait(false); }
+                    catch (OfficialLoginStoppedException) { }
+                }
+                return state;
+            }
+
+            private async Task<string> LoginAsync(OfficialRequestContext scope, CancellationToken cancel, bool submit)
             {
                 try
                 {

@@ -201,12 +201,14 @@ namespace PatentRuntime
             }
 
             /// <summary>
-            /// The earliest time a background-resumed job may send its next request: now, or the
-            /// end of a site wait still kept on the job or on the shared rate limit.
+            /// The earliest time a background-resumed job may send its next request: the cooldown
+            /// of 30, 60 then 120 seconds for the job's first, second and third background resume,
+            /// or the end of a site wait still kept on the job or on the shared rate limit if later.
             /// </summary>
             private static DateTime BackgroundResumeAtUtc(OfficialQueryState state)
             {
-                DateTime at = DateTime.UtcNow;
+                int attempts = state.Job == null ? 0 : state.Job.AutomaticResumeAttempts;
+                DateTime at = DateTime.UtcNow.AddSeconds(30 << attempts);
                 if (state.Job != null && state.Job.BlockUntilUtc.HasValue && state.Job.BlockUntilUtc.Value > at) at = state.Job.BlockUntilUtc.Value;
                 if (state.RateLimitUntilUtc.HasValue && state.RateLimitUntilUtc.Value > at) at = state.RateLimitUntilUtc.Value;
                 return at;

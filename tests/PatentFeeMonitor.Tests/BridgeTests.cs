@@ -188,6 +188,32 @@ namespace PatentFeeMonitor.Tests
         }
 
         [Fact]
+        public async Task LoginStoppedForVerificationWatchesTheLoginTab()
+        {
+            var seen = new List<string>();
+            var host = Host((name, args) =>
+            {
+                string script = (string)args["script"], world = (string)args["world"];
+                if (script.Contains("browser_connection_ready")) return Answer("{\"state\":\"browser_connection_ready\",\"requestSent\":false}");
+                if (world != "background") return Answer("{\"state\":\"slider_verification\",\"pageKind\":\"login\",\"requestSent\":false}");
+                lock (seen) seen.Add(script.Split(new[] { "const mode = '" }, StringSplitOptions.None)[1].Split('\'')[0]);
+                return Answer("{\"state\":\"target_selected\",\"pageKind\":\"login\",\"tabId\":\"7\",\"windowId\":\"3\",\"cookieStoreId\":\"0\",\"requestSent\":false,\"baselineTabIds\":\"7,8\"}");
+            });
+            var scope = Scope();
+            scope.LoginRecovery = new ProgramCore.OfficialLoginRecovery(host, folder);
+            scope.StartDefaultBrowser = () => false;
+            try
+            {
+                Assert.Equal("manual_verification", await scope.LoginRecovery.RecoverAsync(scope, CancellationToken.None, false));
+                Assert.Equal(new[] { "prepare_login", "watch_login" }, seen);
+                Assert.Equal(7, scope.BrowserSession.LoginOpenerTabId);
+                Assert.Equal("7,8", scope.BrowserSession.LoginBaselineTabIds);
+                Assert.True(scope.BrowserSession.LoginTrackingUntilUtc > DateTime.UtcNow.AddMinutes(9));
+            }
+            finally { scope.ReleaseLoginTurn(); }
+        }
+
+        [Fact]
         public async Task RateLimitedAccountHandsTheQueryToTheNextAccountUntilNoneIsLeft()
         {
             var store = new ProgramCore.OfficialQueryStateStore(folder);

@@ -262,11 +262,18 @@ namespace PatentFeeMonitor.Tests
             Assert.Equal("browser_disconnected", blocked.BlockReason);
             Assert.True(coordinator.CanResumeInBackground());
 
-            var resumed = await coordinator.RunInBackgroundAsync(true);
+            // The first background resume waits out its 30 second cooldown before it queries.
+            var resuming = coordinator.RunInBackgroundAsync(true);
+            while (coordinator.ReadJob().AutomaticResumeAttempts == 0 && !resuming.IsCompleted) await Task.Delay(20);
+            var job = coordinator.ReadJob();
+            Assert.Equal(1, job.AutomaticResumeAttempts);
+            Assert.True(job.BackgroundResumeNotBeforeUtc >= job.LastAutomaticResumeAtUtc.Value.AddSeconds(29));
+            await Task.Delay(300);
+            Assert.Equal(1, calls);
 
-            Assert.Equal("completed", resumed.Status);
-            Assert.Equal(1, coordinator.ReadJob().AutomaticResumeAttempts);
-            Assert.Equal("succeeded", Item(coordinator, First).Status);
+            coordinator.Pause();
+            Assert.Equal("paused", (await resuming).Status);
+            Assert.Equal("pending", Item(coordinator, First).Status);
         }
     }
 }
