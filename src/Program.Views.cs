@@ -59,10 +59,10 @@ public static partial class ProgramCore
             try
             {
                 _rowView.Refresh();
-                // Rows are matched by application number, not by object. Previously selected rows
+                // Rows are matched by normalized application number, not by object. Previously selected rows
                 // that the filter now hides are not selected again.
                 foreach (PatentRow row in _rowView)
-                    if (selectedNumbers.Contains(row.ApplicationNumber) && !_table.SelectedItems.Contains(row))
+                    if (selectedNumbers.Contains(PatentStore.NormalizeApplicationNumber(row.ApplicationNumber)) && !_table.SelectedItems.Contains(row))
                         _table.SelectedItems.Add(row);
             }
             finally { _updatingRows = false; }
@@ -260,6 +260,8 @@ public static partial class ProgramCore
                 tools.Children.Add(DetailIcon("pin", _drawerPinned ? "取消固定" : "固定详情", delegate { ToggleDrawerPin(); }));
                 tools.Children.Add(DetailIcon("expand", "打开完整详情", delegate { ShowFullDetails(); }));
                 tools.Children.Add(DetailIcon("close", "收起详情", delegate { ShowDetail(false); }));
+                // Tracked with the drawer's buttons, so a rebuild drops them from _buttons too.
+                foreach (Button icon in tools.Children) _detailButtons.Add(icon);
             }
             var title = Txt(Empty(p.Title), full ? 20 : 16, true, "Fg");
             title.TextWrapping = TextWrapping.Wrap; title.TextTrimming = TextTrimming.CharacterEllipsis; title.MaxHeight = full ? 60 : 46;

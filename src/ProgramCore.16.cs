@@ -562,6 +562,7 @@ namespace PatentRuntime
             /// refresh them.
             /// </summary>
             public PatentLocalBackupFile(FileInfo file) { FilePath = file.FullName; ModifiedUtc = file.LastWriteTimeUtc; }
+            public override string ToString() { return Path.GetFileName(FilePath) + "  " + ModifiedUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"); }
         }
 
         public sealed class PatentRestoreJournal

@@ -391,7 +391,7 @@ namespace PatentRuntime
                 if (_ledger == null) return;
                 var dialog = new SaveFileDialog { Filter = "CSV 文件 (*.csv)|*.csv", FileName = "专利台账.csv" };
                 if (dialog.ShowDialog(this) != true) return;
-                try { ExportManagementCsv(dialog.FileName, _rows); SetStatus("", false); }
+                try { ExportManagementCsv(dialog.FileName, _rows); }
                 catch (Exception ex) { SetStatus("CSV 导出失败：" + ex.Message, true); }
             }
             /// <summary>

@@ -104,10 +104,10 @@ namespace PatentRuntime
                         }
                         foreach (var pair in new[] { new KeyValuePair<ComboBox, string>(_typeFilter, view.TypeFilter), new KeyValuePair<ComboBox, string>(_ownerFilter, view.OwnerFilter), new KeyValuePair<ComboBox, string>(_paymentFilter, view.PaymentFilter) })
                         {
-                            // A saved value that is no longer among the items is added, so it can
-                            // still be selected. A null value selects nothing, and the next line
-                            // then falls back to the first item.
-                            if (pair.Value != null && !pair.Key.Items.Contains(pair.Value)) pair.Key.Items.Add(pair.Value);
+                            // A saved value that is no longer among the items is appended to a new
+                            // ItemsSource, as SetChoices does, so it can still be selected. A null
+                            // value selects nothing, and the next line then falls back to the first item.
+                            if (pair.Value != null && !pair.Key.Items.Contains(pair.Value)) pair.Key.ItemsSource = pair.Key.Items.Cast<string>().Concat(new[] { pair.Value }).ToArray();
                             pair.Key.SelectedItem = pair.Value;
                             if (pair.Key.SelectedIndex < 0) pair.Key.SelectedIndex = 0;
                         }

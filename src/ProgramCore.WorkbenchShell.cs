@@ -64,7 +64,7 @@ namespace PatentRuntime
                 foreach (var box in new[] { _typeFilter, _ownerFilter, _paymentFilter })
                     box.SelectionChanged += (_, __) => { if (!_loadingFilters) QueueSearchRefresh(); };
                 _searchDelay.Tick += (_, __) => { _searchDelay.Stop(); if (!_closed) RefreshFilteredRows(); };
-                SizeChanged += (_, __) => { RememberWindowSize(); UpdateFilterOverflow(); UpdateShellWidth(); };
+                SizeChanged += (_, __) => { RememberWindowSize(); UpdateFilterOverflow(); UpdateSelectionOverflow(); UpdateShellWidth(); };
 
                 Content = root;
                 return shell;

@@ -7,7 +7,7 @@
  * - it offers the two members the plug-in finds by reflection: RunSpAsync on an interface of the
  *   native context, and GetActionDataDirectory in a public static class under Quicker.Public;
  * - it answers the sub-programs the plug-in runs: the cloud backup keys are kept as files in a
- *   local folder, the risk notice is printed, the browser sub-programs answer as a host with no
+ *   local folder, the browser sub-programs answer as a host with no
  *   browser extension connected ("browser_disconnected"), and the like sub-program is unsupported.
  *
  * Usage: QuickerHost [--data <folder>] [--trigger <name>] [--action-id <guid>] [mode]
@@ -114,9 +114,6 @@ namespace QuickerHost
                     return ReadCloud(Arg(args, "cloudKey"));
                 case "写入年费云备份":
                     return WriteCloud(Arg(args, "cloudKey"), Arg(args, "cloudValue"));
-                case "年费风险通知":
-                    Console.WriteLine("[年费风险通知] " + Arg(args, "message"));
-                    return new Dictionary<string, object> { { "delivered", true } };
                 case "探测官网会话":
                 case "探测官网费用会话":
                     return new Dictionary<string, object> { { "probe", Disconnected } };
