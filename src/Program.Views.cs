@@ -59,8 +59,8 @@ public static partial class ProgramCore
             try
             {
                 _rowView.Refresh();
-                // Rows are matched by normalized application number, not by object. Previously selected rows
-                // that the filter now hides are not selected again.
+                // Rows are matched by normalized application number, not by object. Previously
+                // selected rows that the filter now hides are not selected again.
                 foreach (PatentRow row in _rowView)
                     if (selectedNumbers.Contains(PatentStore.NormalizeApplicationNumber(row.ApplicationNumber)) && !_table.SelectedItems.Contains(row))
                         _table.SelectedItems.Add(row);

@@ -206,8 +206,8 @@ namespace PatentRuntime
                 {
                     // The busy flag is cleared before the UI updates. Loading stays on when a
                     // restore has completed, which keeps the fields locked and the status line
-                    // readable. The submit
-                    // button is disabled after every operation, whether it succeeded or failed.
+                    // readable. The submit button is disabled after every operation, whether it
+                    // succeeded or failed.
                     _backupBusy=false;
                     if(d.IsVisible)
                     {
