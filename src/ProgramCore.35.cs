@@ -77,12 +77,12 @@ namespace PatentRuntime
                     var result = await System.Threading.Tasks.Task.Run(() =>
                     {
                         // Walks the source from its end, so the last-loaded events come first. The
-                        // day window is [start, start+1 day) and is compared directly with
-                        // TimeUtc. Stage labels map to internal stage names, and unmapped labels
-                        // are lowercased. An HTTP label such as "HTTP 412" must equal "HTTP " plus
-                        // the status.
+                        // day window is [start, start+1 day) in local time and is compared with
+                        // TimeUtc converted to local time. Stage labels map to internal stage
+                        // names, and unmapped labels are lowercased. An HTTP label such as
+                        // "HTTP 412" must equal "HTTP " plus the status.
                         var matched = System.Linq.Enumerable.Where(System.Linq.Enumerable.Reverse(source), e =>
-                            e != null && e.TimeUtc >= start && e.TimeUtc < start.AddDays(1)
+                            e != null && e.TimeUtc.ToLocalTime() >= start && e.TimeUtc.ToLocalTime() < start.AddDays(1)
                             && (key.Length == 0 || (e.PatentKey ?? "").IndexOf(key, StringComparison.OrdinalIgnoreCase) >= 0)
                             && (job.Length == 0 || (e.JobId ?? "").IndexOf(job, StringComparison.OrdinalIgnoreCase) >= 0)
                             && (http == "全部HTTP" || http == ("HTTP " + e.HttpStatus)
