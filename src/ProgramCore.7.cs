@@ -79,7 +79,7 @@ namespace PatentRuntime
             /// </summary>
             private static object ComCall(object target, string member, BindingFlags flags, params object[] arguments)
             {
-                return target.GetType().InvokeMember(member, flags | BindingFlags.IgnoreReturn,
+                return target.GetType().InvokeMember(member, flags,
                     null, target, arguments, CultureInfo.InvariantCulture);
             }
 
