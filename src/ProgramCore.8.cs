@@ -27,7 +27,7 @@ namespace PatentRuntime {
             /// also has side effects on scope: it clears and sometimes sets TargetReadinessUnsent,
             /// sets FrozenQueryReplacementAttempted, logs events and diagnostics, and saves the
             /// rebuilt session. requireQueryList makes any final page other than the list page a
-            /// "query_list_required" result, except when query_authorize is the mode.
+            /// "query_list_required" result, except when query_authorize is the operation.
             /// </summary>
             public async Task<string> ResolveTargetAsync(string operation, OfficialRequestContext scope, CancellationToken cancel, bool requireQueryList) {
             // Cleared on entry so a value from an earlier call cannot survive. Only the timeout
@@ -627,7 +627,7 @@ try {
                 if (isRebinding) scope.TargetDiagnostic("target_rebound", operation, reply, "");
                 // query_authorize is exempt because its script navigates to the authorization page
                 // instead of the list.
-                if (requireQueryList && mode != "query_authorize" && reply.Text("pageKind") != "list") { scope.TargetDiagnostic("query_list_required", operation, reply, ""); return "query_list_required"; }
+                if (requireQueryList && operation != "query_authorize" && reply.Text("pageKind") != "list") { scope.TargetDiagnostic("query_list_required", operation, reply, ""); return "query_list_required"; }
                 // Every other state has returned or looped above, so this is always
                 // "target_selected".
                 return reply.State;

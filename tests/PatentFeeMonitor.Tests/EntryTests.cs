@@ -117,6 +117,40 @@ namespace PatentFeeMonitor.Tests
         }
 
         [Fact]
+        public async Task QueryAuthorizationThatEndsOffTheListStillQueries()
+        {
+            var store = Ledger("一种装置");
+            var modes = new List<string>();
+            bool authorized = false;
+            var fees = Browser(new List<string>(), "");
+            // A detail page needs the site's authorization, which navigates to its own bridge page.
+            var context = Host(Guid.NewGuid().ToString(), (name, args) =>
+            {
+                string script = (string)args["script"];
+                if (name == "查询官网费用(浏览器会话)" || script.Contains("browser_connection_ready")) return fees.RunSp(name, args);
+                if ((string)args["world"] != "background")
+                    return new Dictionary<string, object> { { "response", "{\"state\":\"business_candidate_ready\",\"pageKind\":\"business\",\"requestSent\":false}" } };
+                string mode = Between(script, "const mode = '");
+                lock (modes) modes.Add(mode);
+                if (mode == "query_authorize") authorized = true;
+                string state = mode == "query_authorize" ? "target_page_loading" : "target_selected";
+                return new Dictionary<string, object>
+                {
+                    { "response", "{\"state\":\"" + state + "\",\"tabId\":\"7\",\"windowId\":\"3\",\"cookieStoreId\":\"0\",\"pageKind\":\"" + (authorized ? "official_other" : "detail") + "\",\"requestSent\":false}" },
+                    { "environment", "工作" }
+                };
+            });
+            var callbacks = Callbacks(store, context);
+
+            Assert.Equal("", callbacks.PrepareCoordinator());
+            var progress = await callbacks.RunInBackground();
+
+            Assert.Equal("completed", progress.Status);
+            Assert.Equal(new[] { "locate", "query_authorize", "locate" }, modes);
+            Assert.Contains(store.Load().Patents.Single().Fees, f => f.Source == "cnipa" && f.YearNo == 4);
+        }
+
+        [Fact]
         public async Task FailedBasicInfoSearchMarksThePatentsBasicInfoFailed()
         {
             var store = Ledger("");
