@@ -199,7 +199,7 @@ public sealed partial class OfficialQueryCoordinator {
                                 Math.Max(0, (entry.AutoExecutionCount ?? 0) - 1);
                             entry.AccountSwitchUsed = false;
                             entry.AccountId = "";
-                            entry.AttemptedAccountIds.Clear();
+                            entry.AttemptedAccountIds?.Clear();
                         }
                         // Retry times are cleared on every item, not just the running one.
                         entry.RetryAfterUtc = null;
