@@ -1,5 +1,5 @@
 /*
- * Moved out of the build unchanged from ProgramCore.12.cs (OfficialQueryCoordinator.RunLaneAsync).
+ * Moved out of the build unchanged from ProgramCore.QueryCoordinator.Parallel.cs (OfficialQueryCoordinator.RunLaneAsync).
  * This lane body reads item and state members that exist nowhere (AssignedAccountId,
  * OfficialAccountSession.StatusReady, ParallelWindowRequests, ParallelEnabled, ExperienceProfile,
  * RequestSecondsMinimum, NextRequestAllowedAtUtc, ChinaFirstAuthenticatedSuccessAtUtc,
