@@ -33,12 +33,12 @@ namespace PatentRuntime
                     foreach (var item in dialog.LoginDrafts.Select(d => d.Profile).Concat(dialog.ParallelLoginAccountIds.Where(id => !dialog.LoginDrafts.Any(d => d.Profile.Id == id)).Select(id => new OfficialAccountProfile { Id = id, Name = id })))
                     {
                         var id = item.Id;
-                        var handler = new ParallelAccountCheckHandler { Window = this, profile = item, AccountId2 = id };
+                        var handler = new ParallelAccountCheckHandler { Window = this, profile = item, AccountId = id };
                         var box = new CheckBox
                         {
                             Content = ParallelAccountLabel(item) + (item.Enabled ? "" : " · 已停用"),
                             IsChecked = dialog.ParallelLoginAccountIds.Contains(id),
-                            Foreground = Owner4._colors.Fg,
+                            Foreground = Owner._colors.Fg,
                             Margin = new Thickness(0, 2, 0, 8)
                         };
                         handler.box = box;
@@ -249,7 +249,7 @@ namespace PatentRuntime
                 {
                     // Adding is refused while a browser is being prepared, a refresh, diagnosis or
                     // login test is running, or the worker is active.
-                    if (Owner4._preparingBrowser || Owner4._refreshing || Owner4._diagnosing || Owner4._loginTestCancellation != null || Owner4._coordinator.WorkerActive) { hint.Text = "请先暂停并等待当前任务结束。"; return; }
+                    if (Owner._preparingBrowser || Owner._refreshing || Owner._diagnosing || Owner._loginTestCancellation != null || Owner._coordinator.WorkerActive) { hint.Text = "请先暂停并等待当前任务结束。"; return; }
                     capture();
                     // At most 20 accounts. A new one is named by its position: with 2 existing
                     // drafts it becomes "账号3". It gets a fresh GUID without dashes, a managed
@@ -264,29 +264,29 @@ namespace PatentRuntime
 
                 internal async void OnPrepareBrowserClicked(object sender, RoutedEventArgs e)
                 {
-                    if (Owner4._preparingBrowser || Owner4._refreshing || Owner4._diagnosing || Owner4._loginTestCancellation != null || Owner4._coordinator.WorkerActive) { hint.Text = "请先等待当前任务结束。"; return; }
+                    if (Owner._preparingBrowser || Owner._refreshing || Owner._diagnosing || Owner._loginTestCancellation != null || Owner._coordinator.WorkerActive) { hint.Text = "请先等待当前任务结束。"; return; }
                     capture();
                     var profile = dialog.LoginDrafts.First(d => d.Profile.Id == dialog.LoginProfileId).Profile;
                     // Only managed-browser accounts can be prepared here; manual environments are
                     // turned away with a hint.
                     if (!profile.ManagedBrowser) { hint.Text = "此账号使用已有手动环境；需要自动创建时请勾选上方自动模式。"; return; }
-                    await Owner4.PrepareAccountBrowserAsync(dialog, profile, choices, hint).ConfigureAwait(true);
+                    await Owner.PrepareAccountBrowserAsync(dialog, profile, choices, hint).ConfigureAwait(true);
                 }
 
                 internal void OnSaveLoginClicked(object sender, RoutedEventArgs e)
                 {
                     // `SaveLoginConfiguration` returns null on success or an error message. The
                     // form is refreshed only after a successful save.
-                    string error = Owner4.SaveLoginConfiguration(dialog, true, null, null, null, true); hint.Text = error ?? "账号配置已保存，密码保存在Windows凭据管理器。"; if (error == null) refresh();
+                    string error = Owner.SaveLoginConfiguration(dialog, true, null, null, null, true); hint.Text = error ?? "账号配置已保存，密码保存在Windows凭据管理器。"; if (error == null) refresh();
                 }
 
                 /// <summary>
-                /// Posts the update through `Owner4`'s dispatcher, so callers on other threads can
+                /// Posts the update through `Owner`'s dispatcher, so callers on other threads can
                 /// report login phases.
                 /// </summary>
                 internal void ShowLoginPhase(string phase)
                 {
-                    Owner4.Dispatcher.BeginInvoke(new Action(delegate { hint.Text = OfficialLoginStates.Label(phase); }));
+                    Owner.Dispatcher.BeginInvoke(new Action(delegate { hint.Text = OfficialLoginStates.Label(phase); }));
                 }
 
                 /// <summary>
@@ -296,10 +296,10 @@ namespace PatentRuntime
                 /// </summary>
                 internal void ClearLoginCredentials(object sender, RoutedEventArgs e)
                 {
-                    if (Owner4._preparingBrowser || Owner4._refreshing || Owner4._diagnosing || Owner4._loginTestCancellation != null || Owner4._coordinator.WorkerActive) { hint.Text = "请先暂停并等待当前任务结束。"; return; }
+                    if (Owner._preparingBrowser || Owner._refreshing || Owner._diagnosing || Owner._loginTestCancellation != null || Owner._coordinator.WorkerActive) { hint.Text = "请先暂停并等待当前任务结束。"; return; }
                     try
                     {
-                        var protectedStore = new OfficialLoginCredentialStore(Owner4._store.DataDirectory, dialog.LoginProfileId, false);
+                        var protectedStore = new OfficialLoginCredentialStore(Owner._store.DataDirectory, dialog.LoginProfileId, false);
                         protectedStore.Clear();
                         var draft = dialog.LoginDrafts.First(d => d.Profile.Id == dialog.LoginProfileId);
                         draft.Account = ""; draft.Password = "";

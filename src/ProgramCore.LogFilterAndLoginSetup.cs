@@ -338,7 +338,7 @@ namespace PatentRuntime
                 var handlers = new LoginDialogHandlers();
                 handlers.settings = settings;
                 handlers.dialog = dialog;
-                handlers.Owner4 = this;
+                handlers.Owner = this;
                 // On first setup the steps are shown openly under their own heading; otherwise
                 // they sit in a collapsed advanced block.
                 if (firstAccountSetup)

@@ -39,35 +39,35 @@ namespace PatentRuntime
                 /// </summary>
                 private async void LoginTestAccount()
                 {
-                    if (Owner4._refreshing || Owner4._diagnosing)
+                    if (Owner._refreshing || Owner._diagnosing)
                     {
                         hint.Text = "当前任务或手动观察仍在执行，请先暂停并等待结束。"; return;
                     }
                     // A non-null return is an error message to show; the test goes ahead only on
                     // null.
-                    var persist = Owner4.SaveLoginConfiguration(dialog, true, null, null, null, false);
+                    var persist = Owner.SaveLoginConfiguration(dialog, true, null, null, null, false);
                     if (persist != null)
                     {
                         hint.Text = persist; return;
                     }
                     // The cancellation source doubles as the "test running" marker, so a second
                     // click is refused until the finally block clears it.
-                    if (Owner4._loginTestCancellation != null)
+                    if (Owner._loginTestCancellation != null)
                     {
                         hint.Text = "已有登录测试正在执行。"; return;
                     }
-                    Owner4._loginTestCancellation = new CancellationTokenSource();
-                    var cancellation = Owner4._loginTestCancellation;
+                    Owner._loginTestCancellation = new CancellationTokenSource();
+                    var cancellation = Owner._loginTestCancellation;
                     // Closing the dialog cancels the test through this token; the handler is
                     // detached again in the finally block.
                     EventHandler closeCancel = delegate { cancellation.Cancel(); };
                     dialog.Closed += closeCancel;
                     // Setting the refresh flag blocks other queries and a second test for the
                     // whole run.
-                    Owner4._refreshing = true;
+                    Owner._refreshing = true;
                     try
                     {
-                        var settingsNow = Owner4._coordinator.LoadSettings();
+                        var settingsNow = Owner._coordinator.LoadSettings();
                         // Pinning the default account to the dialog's selection and turning off
                         // failover makes the result describe that profile alone.
                         settingsNow.DefaultAccountId = dialog.LoginProfileId;
@@ -75,15 +75,15 @@ namespace PatentRuntime
                         // `First` throws when no draft has the selected ID; that lands in the
                         // general catch and is reported by exception type name.
                         var testProfile = dialog.LoginDrafts.First(d=>d.Profile.Id==dialog.LoginProfileId).Profile.Copy();
-                        var job = Owner4._coordinator.ReadJob();
-                        await Owner4._coordinator.RunExclusiveLoginTestAsync(async runDiagnostics=>{
+                        var job = Owner._coordinator.ReadJob();
+                        await Owner._coordinator.RunExclusiveLoginTestAsync(async runDiagnostics=>{
                         cancellation.Token.ThrowIfCancellationRequested();
                         // `ConfigureAwait(false)` lets the rest of the lambda run off the UI
                         // thread, so the hint update below is marshalled through `BeginInvoke`.
-                        var state = await ActionEntry.TestAutomaticLoginAsync(Owner4._context,Owner4._store,Owner4._loginRecovery,
+                        var state = await ActionEntry.TestAutomaticLoginAsync(Owner._context,Owner._store,Owner._loginRecovery,
                                 settingsNow,job,ShowLoginPhase,
                                 cancellation.Token,runDiagnostics).ConfigureAwait(false);
-                        Owner4.Dispatcher.BeginInvoke((Action)delegate
+                        Owner.Dispatcher.BeginInvoke((Action)delegate
                         {
                             // The dialog may have been closed while the test ran, and then there
                             // is nothing to update.
@@ -92,7 +92,7 @@ namespace PatentRuntime
                             // Only managed-browser profiles that end in a setup-required or
                             // disconnected state get the extension setup guide.
                             if(testProfile.ManagedBrowser && new[]{"managed_browser_setup_required","browser_disconnected"}.Contains(state))
-                                Owner4.ShowExtensionSetupGuide(dialog,testProfile.BrowserKind);
+                                Owner.ShowExtensionSetupGuide(dialog,testProfile.BrowserKind);
                         });
                         });
                     }
@@ -103,11 +103,11 @@ namespace PatentRuntime
                     {
                         // Cleanup runs on every outcome: clear the flag, detach the close handler,
                         // dispose the source, then drop the marker so a new test can start.
-                        Owner4._refreshing=false;
+                        Owner._refreshing=false;
                         dialog.Closed -= closeCancel;
                         cancellation.Dispose();
-                        Owner4._loginTestCancellation=null;
-                        Owner4.UpdateQueryProgress();
+                        Owner._loginTestCancellation=null;
+                        Owner.UpdateQueryProgress();
                     }
                 }
             }
@@ -159,7 +159,7 @@ namespace PatentRuntime
             internal sealed class ParallelAccountCheckHandler
             {
                 public OfficialAccountProfile profile;
-                public string AccountId2;
+                public string AccountId;
                 public CheckBox box;
                 public LoginDialogHandlers Window;
 
@@ -168,19 +168,19 @@ namespace PatentRuntime
                     // A disabled profile is always rejected. An enabled one is rejected only when
                     // five IDs are already chosen and this ID is not among them. For example, with
                     // five selected, ticking a sixth box unticks it again.
-                    if (!profile.Enabled || Window.dialog.ParallelLoginAccountIds.Count >= 5 && !Window.dialog.ParallelLoginAccountIds.Contains(AccountId2))
+                    if (!profile.Enabled || Window.dialog.ParallelLoginAccountIds.Count >= 5 && !Window.dialog.ParallelLoginAccountIds.Contains(AccountId))
                     {
                         box.IsChecked = false;
                         Window.parallelHint.Text = !profile.Enabled ? "此账号已停用，请先启用后再勾选。" : "最多勾选5个账号，请先取消一个已有选择。";
                         return;
                     }
-                    Window.dialog.ParallelLoginAccountIds.Add(AccountId2);
+                    Window.dialog.ParallelLoginAccountIds.Add(AccountId);
                     Window.updateParallelHint();
                 }
 
                 internal void OnParallelAccountUnchecked(object sender, RoutedEventArgs e)
                 {
-                    Window.dialog.ParallelLoginAccountIds.Remove(AccountId2);
+                    Window.dialog.ParallelLoginAccountIds.Remove(AccountId);
                     Window.updateParallelHint();
                 }
             }

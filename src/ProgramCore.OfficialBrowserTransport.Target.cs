@@ -37,22 +37,22 @@ namespace PatentRuntime {
             // Starts as the saved binding and is replaced after every accepted reply. Later passes
             // therefore compare against the binding verified by the previous pass, not the one
             // saved before the call.
-            var session2 = scope.BrowserSession;
+            var session = scope.BrowserSession;
             bool prepareQuery = operation == "prepare_query";
             bool isPrepareLogin = operation == "prepare_login";
             // prepare_query may only start from a binding that is environment-only, with a known
             // environment and no tab, window or login opener. Otherwise the call ends before any
             // bridge call; the script repeats the same check.
-            if (prepareQuery && session2 != null && (!session2.EnvironmentKnown || session2.TabId > 0 || session2.WindowId > 0 || session2.LoginOpenerTabId > 0)) return "target_session_changed";
+            if (prepareQuery && session != null && (!session.EnvironmentKnown || session.TabId > 0 || session.WindowId > 0 || session.LoginOpenerTabId > 0)) return "target_session_changed";
             bool isAfterLogin = operation == "after_login";
             bool isRebinding = operation == "rebind" || isAfterLogin;
             // after_login needs both the installed login action and a recorded login attempt in
             // this scope.
             if (isAfterLogin && (!scope.UseInstalledLoginAction || !scope.LoginAttempted)) return "target_session_changed";
             // A plain rebind is allowed only for an authentication recheck or an explicit login
-            // retry, and only with a session whose environment is known. This guarantees session2
+            // retry, and only with a session whose environment is known. This guarantees session
             // is non-null when rebind builds its bridge session below.
-            if (isRebinding && !isAfterLogin && (!(scope.RecheckAuthenticationOnly || scope.ExplicitLoginRetry) || session2 == null || !session2.EnvironmentKnown)) return "target_session_changed";
+            if (isRebinding && !isAfterLogin && (!(scope.RecheckAuthenticationOnly || scope.ExplicitLoginRetry) || session == null || !session.EnvironmentKnown)) return "target_session_changed";
             // mode is what the next script run does and changes between passes, while operation
             // keeps the caller's request. For example, prepare may create a tab on the first pass
             // and then poll it as locate.
@@ -84,7 +84,7 @@ namespace PatentRuntime {
                 // Tracking is active only while an opener tab is recorded and its deadline has not
                 // passed. Otherwise the script receives opener 0 and an empty baseline, so it
                 // never follows a new login tab.
-                bool loginTrackingActive = session2 != null && session2.LoginOpenerTabId > 0 && session2.LoginTrackingUntilUtc > DateTime.UtcNow;
+                bool loginTrackingActive = session != null && session.LoginOpenerTabId > 0 && session.LoginTrackingUntilUtc > DateTime.UtcNow;
                 // Placeholders are filled by plain text replacement, with numbers formatted
                 // invariantly. A null session becomes tab 0, window 0 and an empty store. The
                 // account environment counts as bound when the scope has an explicit environment
@@ -378,24 +378,24 @@ try {
 ".Replace("__PM_TARGET_MODE__", mode)
 .Replace("__PM_DOCUMENT_READY__", documentReady ? "true" : "false")
 .Replace("__PM_ACCOUNT_ENVIRONMENT_BOUND__", OfficialAccountProfile.ExplicitEnvironment(scope.AccountEnvironment) || scope.ManagedBrowserProcess != null ? "true" : "false")
-.Replace("__PM_TAB_ID__", session2 == null ? "0" : session2.TabId.ToString(CultureInfo.InvariantCulture))
-.Replace("__PM_WINDOW_ID__", session2 == null ? "0" : session2.WindowId.ToString(CultureInfo.InvariantCulture))
-.Replace("__PM_STORE_ID__", session2 == null ? "" : session2.CookieStoreId)
-.Replace("__PM_LOGIN_TAB_ID__", loginTrackingActive ? session2.LoginOpenerTabId.ToString(CultureInfo.InvariantCulture) : "0")
-.Replace("__PM_BASELINE_TAB_IDS__", mode == "after_login" ? scope.InstalledLoginBaselineIds : loginTrackingActive ? session2.LoginBaselineTabIds : "");
+.Replace("__PM_TAB_ID__", session == null ? "0" : session.TabId.ToString(CultureInfo.InvariantCulture))
+.Replace("__PM_WINDOW_ID__", session == null ? "0" : session.WindowId.ToString(CultureInfo.InvariantCulture))
+.Replace("__PM_STORE_ID__", session == null ? "" : session.CookieStoreId)
+.Replace("__PM_LOGIN_TAB_ID__", loginTrackingActive ? session.LoginOpenerTabId.ToString(CultureInfo.InvariantCulture) : "0")
+.Replace("__PM_BASELINE_TAB_IDS__", mode == "after_login" ? scope.InstalledLoginBaselineIds : loginTrackingActive ? session.LoginBaselineTabIds : "");
                 // True only when locating during active login tracking in a known environment. It
                 // is passed to CallAsync as one of its positional flags.
-                bool resumeled = mode == "locate" && loginTrackingActive && session2.EnvironmentKnown;
+                bool followLoginTab = mode == "locate" && loginTrackingActive && session.EnvironmentKnown;
                 // prepare sends no session, so the bridge is not tied to any old binding.
                 // prepare_login sends only the browser and environment, leaving out the old tab,
                 // window and store.
-                var bridgeSession = mode == "prepare" ? null : session2;
-                if (mode == "prepare_login") bridgeSession = session2 == null ? null : new OfficialBrowserSession { Browser = scope.Browser, Environment = session2.Environment, EnvironmentKnown = session2.EnvironmentKnown };
+                var bridgeSession = mode == "prepare" ? null : session;
+                if (mode == "prepare_login") bridgeSession = session == null ? null : new OfficialBrowserSession { Browser = scope.Browser, Environment = session.Environment, EnvironmentKnown = session.EnvironmentKnown };
                 // Rebinding sends a session marked as known whose only binding is the environment:
                 // the installed login environment for after_login, the saved one for rebind.
                 if (mode == "rebind" || mode == "after_login")
                     bridgeSession = new OfficialBrowserSession { Browser = scope.Browser,
-                        Environment = isAfterLogin ? scope.InstalledLoginEnvironment : session2.Environment, EnvironmentKnown = true };
+                        Environment = isAfterLogin ? scope.InstalledLoginEnvironment : session.Environment, EnvironmentKnown = true };
                 // Reset after the script string is built, so a readiness result affects only the
                 // run that was just prepared and must be proven again before the next one.
                 documentReady = false;
@@ -404,7 +404,7 @@ try {
                     // A replacement pass gets a 3000 ms bridge timeout instead of 10000 ms. During
                     // replacement, a bridge failure becomes a replacement failure; any other
                     // exception propagates to the caller.
-                    reply = await CallAsync(() => script, bridgeSession, true, isReplacing ? 3000 : 10000, scope, cancel, false, resumeled, false, true, false).ConfigureAwait(false);
+                    reply = await CallAsync(() => script, bridgeSession, true, isReplacing ? 3000 : 10000, scope, cancel, false, followLoginTab, false, true, false).ConfigureAwait(false);
                 } catch (OfficialLoginStoppedException exception) when (isReplacing && exception.State == "bridge_failed") {
                     return ReplacementFailed(scope);
                 }
@@ -446,29 +446,29 @@ try {
                 // loading, and only when the session retains no store. Example: a new prepare tab
                 // that is still loading, with no saved store, passes. The same reply with a saved
                 // store returns target_store_id_unreadable.
-                if (string.IsNullOrEmpty(storeId) && (!cookieStorePending && reply.State != "target_page_loading" || session2 != null && !string.IsNullOrEmpty(session2.CookieStoreId))) return "target_store_id_unreadable";
+                if (string.IsNullOrEmpty(storeId) && (!cookieStorePending && reply.State != "target_page_loading" || session != null && !string.IsNullOrEmpty(session.CookieStoreId))) return "target_store_id_unreadable";
                 // Only rebind and after_login may move to another window. A replacement that moves
                 // clears the readiness flag, logs a diagnostic and reports a session change.
-                if (session2 != null && session2.WindowId > 0 && session2.WindowId != observedWindow && mode != "rebind" && mode != "after_login") {
+                if (session != null && session.WindowId > 0 && session.WindowId != observedWindow && mode != "rebind" && mode != "after_login") {
                     if (!isReplacing) return "target_window_changed";
                     scope.TargetReadinessUnsent = false; scope.TargetDiagnostic("target_window_changed", mode, reply, "");
                     return "target_session_changed";
                 }
                 // A retained store must match exactly; a session without a store accepts the
                 // observed one, which then becomes retained.
-                if (session2 != null && !string.IsNullOrEmpty(session2.CookieStoreId) && session2.CookieStoreId != storeId) return "cookie_store_changed";
+                if (session != null && !string.IsNullOrEmpty(session.CookieStoreId) && session.CookieStoreId != storeId) return "cookie_store_changed";
                 bool frozenReplacement = false;
                 // A replacement reply is accepted in only two shapes, and every other shape is
                 // treated as a changed session.
                 if (mode == "replace_frozen_query") {
-                    if (session2 == null || !session2.EnvironmentKnown || session2.TabId <= 0 || session2.WindowId <= 0 || string.IsNullOrEmpty(session2.CookieStoreId)) return "target_session_changed";
+                    if (session == null || !session.EnvironmentKnown || session.TabId <= 0 || session.WindowId <= 0 || string.IsNullOrEmpty(session.CookieStoreId)) return "target_session_changed";
                     // The first accepted shape is the pinned tab itself, selected, with no
                     // replacedTabId, meaning it was found awake.
-                    if (!(reply.State == "target_selected" && observedTabId == session2.TabId && reply.Integer("replacedTabId") == 0)) {
+                    if (!(reply.State == "target_selected" && observedTabId == session.TabId && reply.Integer("replacedTabId") == 0)) {
                         // The second is a loading new tab that names the pinned tab as replaced,
                         // in the same window and store, with no request sent.
-                        if (!(reply.State == "target_page_loading" && observedTabId != session2.TabId && reply.Integer("replacedTabId") == session2.TabId &&
-                              observedWindow == session2.WindowId && storeId == session2.CookieStoreId && reply.Boolean("requestSent") == false)) return "target_session_changed";
+                        if (!(reply.State == "target_page_loading" && observedTabId != session.TabId && reply.Integer("replacedTabId") == session.TabId &&
+                              observedWindow == session.WindowId && storeId == session.CookieStoreId && reply.Boolean("requestSent") == false)) return "target_session_changed";
                         // Lets the tab ID differ from the session below and clears login tracking
                         // in the rebuilt session.
                         frozenReplacement = true;
@@ -478,18 +478,18 @@ try {
                 // replacement or a followed login tab during active tracking. For example, a
                 // locate that finds a different tab with no tracking returns
                 // target_session_changed.
-                if (session2 != null && session2.TabId != observedTabId && !frozenReplacement && operation != "prepare" && mode != "prepare_query" && mode != "prepare_login" && mode != "rebind" && mode != "after_login" && (!loginTrackingActive || !reply.True("followedLoginTab"))) return "target_session_changed";
+                if (session != null && session.TabId != observedTabId && !frozenReplacement && operation != "prepare" && mode != "prepare_query" && mode != "prepare_login" && mode != "rebind" && mode != "after_login" && (!loginTrackingActive || !reply.True("followedLoginTab"))) return "target_session_changed";
                 // Rebuilt on every accepted reply and marked as a known environment. The
                 // environment comes from the installed login action for after_login, from the
                 // reply for a first binding, and otherwise from the old session. Rebinding or
                 // replacement drops the login opener, baseline and deadline.
-                session2 = new OfficialBrowserSession { Browser = scope.Browser, TabId = observedTabId,
+                session = new OfficialBrowserSession { Browser = scope.Browser, TabId = observedTabId,
                     WindowId = observedWindow, CookieStoreId = storeId,
-                    Environment = isAfterLogin ? scope.InstalledLoginEnvironment : session2 == null ? reply.Environment ?? "" : session2.Environment,
+                    Environment = isAfterLogin ? scope.InstalledLoginEnvironment : session == null ? reply.Environment ?? "" : session.Environment,
                     EnvironmentKnown = true,
-                    LoginOpenerTabId = session2 == null || isRebinding || frozenReplacement ? 0 : session2.LoginOpenerTabId,
-                    LoginBaselineTabIds = session2 == null || isRebinding || frozenReplacement ? "" : session2.LoginBaselineTabIds,
-                    LoginTrackingUntilUtc = session2 == null || isRebinding || frozenReplacement ? DateTime.MinValue : session2.LoginTrackingUntilUtc };
+                    LoginOpenerTabId = session == null || isRebinding || frozenReplacement ? 0 : session.LoginOpenerTabId,
+                    LoginBaselineTabIds = session == null || isRebinding || frozenReplacement ? "" : session.LoginBaselineTabIds,
+                    LoginTrackingUntilUtc = session == null || isRebinding || frozenReplacement ? DateTime.MinValue : session.LoginTrackingUntilUtc };
                 // Kept across passes, so a follow seen on an early pass still clears tracking when
                 // the final reply arrives.
                 followedLogin |= reply.True("followedLoginTab");
@@ -511,7 +511,7 @@ try {
                     // process, the environment must be known, and no replacement may have been
                     // tried in this scope. Otherwise the freeze state is returned.
                     if (!beforeRequest || !requireQueryList || (operation != "locate" && operation != "rebind") ||
-                        reply.Text("pageKind") != "list" || !paidRunner || !session2.EnvironmentKnown ||
+                        reply.Text("pageKind") != "list" || !paidRunner || !session.EnvironmentKnown ||
                         scope.FrozenQueryReplacementAttempted) return reply.State;
                     // Marked before the retry so the freeze path runs at most once per scope.
                     // Readiness is cleared so a failed replacement does not report an unsent
@@ -541,7 +541,7 @@ try {
                     try {
                         // Probes the bound document of the rebuilt session for readiness and page
                         // kind.
-                        readiness = await TargetReadinessAsync(session2, scope, cancel).ConfigureAwait(false);
+                        readiness = await TargetReadinessAsync(session, scope, cancel).ConfigureAwait(false);
                     } catch (OfficialLoginStoppedException exception) when (isReplacing && exception.State == "bridge_failed") {
                         return ReplacementFailed(scope);
                     }
@@ -598,7 +598,7 @@ try {
                 if (isReplacing && (!lastDocumentReady || lastPageKind != reply.Text("pageKind"))) {
                     OfficialBrowserReply readiness;
                     try {
-                        readiness = await TargetReadinessAsync(session2, scope, cancel).ConfigureAwait(false);
+                        readiness = await TargetReadinessAsync(session, scope, cancel).ConfigureAwait(false);
                     } catch (OfficialLoginStoppedException exception) when (exception.State == "bridge_failed") {
                         return ReplacementFailed(scope);
                     }
@@ -623,7 +623,7 @@ try {
                 // returned window tab IDs as baseline. A followed login tab then clears the opener
                 // and baseline and logs the selection. The session is saved on every path that
                 // reaches this point.
-                if (operation == "watch_login") { session2.LoginOpenerTabId = observedTabId; session2.LoginBaselineTabIds = reply.Text("baselineTabIds"); session2.LoginTrackingUntilUtc = DateTime.UtcNow.AddMinutes(10); } if (followedLogin) { session2.LoginOpenerTabId = 0; session2.LoginBaselineTabIds = ""; scope.LoginEvent("login_query_tab_selected", "target_selection", null, null, "官网浏览器操作(安全)", "", ""); } scope.SaveSession(session2);
+                if (operation == "watch_login") { session.LoginOpenerTabId = observedTabId; session.LoginBaselineTabIds = reply.Text("baselineTabIds"); session.LoginTrackingUntilUtc = DateTime.UtcNow.AddMinutes(10); } if (followedLogin) { session.LoginOpenerTabId = 0; session.LoginBaselineTabIds = ""; scope.LoginEvent("login_query_tab_selected", "target_selection", null, null, "官网浏览器操作(安全)", "", ""); } scope.SaveSession(session);
                 if (isRebinding) scope.TargetDiagnostic("target_rebound", operation, reply, "");
                 // query_authorize is exempt because its script navigates to the authorization page
                 // instead of the list.

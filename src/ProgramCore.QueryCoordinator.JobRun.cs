@@ -110,24 +110,24 @@ namespace PatentRuntime
                     // built, so an unusable pool stops job creation.
                     ProgramCore.OfficialAccountProfile.ValidatePool(ProgramCore.OfficialAccountProfile.List(state), settingsSnapshot.AutoAccountFailover);
                     List<ProgramCore.OfficialQueryItem> items = new List<ProgramCore.OfficialQueryItem>();
-                    foreach (ProgramCore.PatentRecord patent2 in ledger.Patents)
+                    foreach (ProgramCore.PatentRecord patent in ledger.Patents)
                     {
-                        string match = ProgramCore.PatentStore.NormalizeApplicationNumber(patent2.ApplicationNumber);
+                        string match = ProgramCore.PatentStore.NormalizeApplicationNumber(patent.ApplicationNumber);
                         if (selected == null || selected.Contains(match))
                         {
                             // Each item's initial status, stages and priority come from the
                             // policy, using today's date, ledger settings and whether the user
                             // gave an explicit selection.
-                            ProgramCore.OfficialQueryItem item3 = ProgramCore.OfficialQueryPolicy.MakeItem(patent2, DateTime.Today, ledger.Settings, settingsSnapshot, force, selected != null);
+                            ProgramCore.OfficialQueryItem item = ProgramCore.OfficialQueryPolicy.MakeItem(patent, DateTime.Today, ledger.Settings, settingsSnapshot, force, selected != null);
                             // In retry mode a patent gets an item only if it previously failed in
                             // the old job or the ledger still shows a query or basic-info failure.
                             if (retryFailures)
                             {
-                                ProgramCore.OfficialQueryItem item2 = (state.Job == null) ? null : state.Job.Items.FirstOrDefault((ProgramCore.OfficialQueryItem i) => i.ApplicationNumber == match);
+                                ProgramCore.OfficialQueryItem previous = (state.Job == null) ? null : state.Job.Items.FirstOrDefault((ProgramCore.OfficialQueryItem i) => i.ApplicationNumber == match);
                                 // Items that ended unknown, for example after ReconcileInFlight
                                 // could not decide, count as failures here.
-                                bool previouslyFailed = item2 != null && (item2.Status == "failed" || item2.Status == "unknown");
-                                if (!previouslyFailed && string.IsNullOrEmpty(patent2.LastQueryError) && patent2.BasicInfoStatus != "failed")
+                                bool previouslyFailed = previous != null && (previous.Status == "failed" || previous.Status == "unknown");
+                                if (!previouslyFailed && string.IsNullOrEmpty(patent.LastQueryError) && patent.BasicInfoStatus != "failed")
                                 {
                                     continue;
                                 }
@@ -136,32 +136,32 @@ namespace PatentRuntime
                                     // Only the known stage names basic, search and fee are carried
                                     // over from the old item, so finished stages are not queried
                                     // again.
-                                    item3.CompletedStages = new List<string>((item2.CompletedStages ?? new List<string>()).Where((string s) => s == "basic" || s == "search" || s == "fee"));
+                                    item.CompletedStages = new List<string>((previous.CompletedStages ?? new List<string>()).Where((string s) => s == "basic" || s == "search" || s == "fee"));
                                     // The fee stage is redone unless the patent was verified at or
                                     // after the old attempt began and that verification was not a
                                     // partial response. Example: attempt started 10:00, last
                                     // verified 09:30, so fee is removed and queried again.
-                                    if (!patent2.LastVerifiedAtUtc.HasValue || !item2.AttemptStartedAtUtc.HasValue || patent2.LastVerifiedAtUtc.Value < item2.AttemptStartedAtUtc.Value || patent2.LastQueryError == "partial_response")
+                                    if (!patent.LastVerifiedAtUtc.HasValue || !previous.AttemptStartedAtUtc.HasValue || patent.LastVerifiedAtUtc.Value < previous.AttemptStartedAtUtc.Value || patent.LastQueryError == "partial_response")
                                     {
-                                        item3.CompletedStages.Remove("fee");
+                                        item.CompletedStages.Remove("fee");
                                     }
                                     // A ledger basic-info failure always forces the basic stage to
                                     // run again.
-                                    if (patent2.BasicInfoStatus == "failed")
+                                    if (patent.BasicInfoStatus == "failed")
                                     {
-                                        item3.CompletedStages.Remove("basic");
+                                        item.CompletedStages.Remove("basic");
                                     }
                                     // Carries the account failover history over from the failed
                                     // item rather than starting it fresh.
-                                    item3.AccountSwitchUsed = item2.AccountSwitchUsed;
-                                    item3.AttemptedAccountIds = new List<string>(item2.AttemptedAccountIds ?? new List<string>());
+                                    item.AccountSwitchUsed = previous.AccountSwitchUsed;
+                                    item.AttemptedAccountIds = new List<string>(previous.AttemptedAccountIds ?? new List<string>());
                                 }
                             }
                             // High-risk mode keeps only items the policy classifies as high risk;
                             // every other mode keeps them all.
-                            if (mode != ProgramCore.OfficialQueryMode.HighRisk || ProgramCore.OfficialQueryPolicy.IsHighRisk(item3, settingsSnapshot))
+                            if (mode != ProgramCore.OfficialQueryMode.HighRisk || ProgramCore.OfficialQueryPolicy.IsHighRisk(item, settingsSnapshot))
                             {
-                                items.Add(item3);
+                                items.Add(item);
                             }
                         }
                     }
@@ -178,7 +178,7 @@ namespace PatentRuntime
                     }
                     // The job starts as running only if some item is pending. If the policy made
                     // every item non-pending, it is created already completed.
-                    ProgramCore.OfficialQueryJob job2 = new ProgramCore.OfficialQueryJob
+                    ProgramCore.OfficialQueryJob newJob = new ProgramCore.OfficialQueryJob
                     {
                         Mode = mode,
                         Force = force,
@@ -191,12 +191,12 @@ namespace PatentRuntime
                     };
                     // Replaces the earlier terminal job, so its items are reachable only through
                     // the lookups made above during this update.
-                    state.Job = job2;
+                    state.Job = newJob;
                     // Parallel mode gets one session lane per selected account, each starting with
                     // only its account id.
                     if (settingsSnapshot.ParallelAccounts)
                     {
-                        job2.AccountSessions = ProgramCore.OfficialAccountProfile.SelectedParallelAccounts(state, settingsSnapshot).Select((ProgramCore.OfficialAccountProfile p) => new ProgramCore.OfficialAccountSession
+                        newJob.AccountSessions = ProgramCore.OfficialAccountProfile.SelectedParallelAccounts(state, settingsSnapshot).Select((ProgramCore.OfficialAccountProfile p) => new ProgramCore.OfficialAccountSession
                         {
                             AccountId = p.Id
                         })
@@ -206,11 +206,11 @@ namespace PatentRuntime
                 // Events are written after UpdateState returns, so they describe the state that
                 // was actually stored.
                 RecordQueue(result.Job, "queue_transition", "queue_created", previousStatus, null);
-                foreach (ProgramCore.OfficialQueryItem item2 in result.Job.Items)
+                foreach (ProgramCore.OfficialQueryItem item in result.Job.Items)
                 {
                     // Each item's policy decision is logged together with its ledger record,
                     // matched on the normalized number.
-                    RecordItem(result.Job, item2, "policy_decision", ledger.Patents.FirstOrDefault((ProgramCore.PatentRecord p) => ProgramCore.PatentStore.NormalizeApplicationNumber(p.ApplicationNumber) == item2.ApplicationNumber), null);
+                    RecordItem(result.Job, item, "policy_decision", ledger.Patents.FirstOrDefault((ProgramCore.PatentRecord p) => ProgramCore.PatentStore.NormalizeApplicationNumber(p.ApplicationNumber) == item.ApplicationNumber), null);
                 }
                 return result;
             }
@@ -280,10 +280,10 @@ namespace PatentRuntime
                     // normal queries.
                     if (state.Settings.AutoLoginRecovery)
                     {
-                        foreach (ProgramCore.OfficialQueryItem retry2 in job.Items.Where((ProgramCore.OfficialQueryItem i) => i.Status == "pending" && !i.AuthenticationRecheckRequested))
+                        foreach (ProgramCore.OfficialQueryItem item in job.Items.Where((ProgramCore.OfficialQueryItem i) => i.Status == "pending" && !i.AuthenticationRecheckRequested))
                         {
-                            retry2.AuthenticationRetryOnly = false;
-                            retry2.AuthenticationTrigger = "";
+                            item.AuthenticationRetryOnly = false;
+                            item.AuthenticationTrigger = "";
                         }
                     }
                     if (job.Status == "blocked")
@@ -292,16 +292,16 @@ namespace PatentRuntime
                         {
                             // Background resume fully resets each retryable failure, including its
                             // account attempts, so failover starts again from scratch.
-                            foreach (ProgramCore.OfficialQueryItem item2 in job.Items.Where((ProgramCore.OfficialQueryItem i) => i.Status == "failed" && BackgroundRetryable(i.ResultCode, state.Settings.AutoLoginRecovery, job.BlockUntilUtc.HasValue)))
+                            foreach (ProgramCore.OfficialQueryItem item in job.Items.Where((ProgramCore.OfficialQueryItem i) => i.Status == "failed" && BackgroundRetryable(i.ResultCode, state.Settings.AutoLoginRecovery, job.BlockUntilUtc.HasValue)))
                             {
-                                item2.Status = "pending";
-                                item2.AuthenticationRetryOnly = false;
-                                item2.AuthenticationRecheckRequested = false;
-                                item2.AuthenticationTrigger = "";
-                                item2.ResultCode = "";
-                                item2.FinishedAtUtc = null;
-                                item2.AccountSwitchUsed = false;
-                                item2.AttemptedAccountIds = new List<string>();
+                                item.Status = "pending";
+                                item.AuthenticationRetryOnly = false;
+                                item.AuthenticationRecheckRequested = false;
+                                item.AuthenticationTrigger = "";
+                                item.ResultCode = "";
+                                item.FinishedAtUtc = null;
+                                item.AccountSwitchUsed = false;
+                                item.AttemptedAccountIds = new List<string>();
                             }
                         }
                         else if ((acknowledgeBlock || ProgramCore.OfficialLoginStates.CanResumeAutomatically(job.BlockReason, state.Settings.AutoLoginRecovery)) && ProgramCore.OfficialLoginStates.IsTargetRecoveryFailure(job.BlockReason))
@@ -325,14 +325,14 @@ namespace PatentRuntime
                             // An acknowledged parallel block for rejected requests or denied
                             // permission requeues every item that failed with that same code.
                             // Their account attempt history is kept.
-                            foreach (ProgramCore.OfficialQueryItem retry3 in job.Items.Where((ProgramCore.OfficialQueryItem i) => i.Status == "failed" && i.ResultCode == job.BlockReason))
+                            foreach (ProgramCore.OfficialQueryItem item in job.Items.Where((ProgramCore.OfficialQueryItem i) => i.Status == "failed" && i.ResultCode == job.BlockReason))
                             {
-                                retry3.Status = "pending";
-                                retry3.ResultCode = "";
-                                retry3.FinishedAtUtc = null;
-                                retry3.AuthenticationRetryOnly = false;
-                                retry3.AuthenticationRecheckRequested = false;
-                                retry3.AuthenticationTrigger = "";
+                                item.Status = "pending";
+                                item.ResultCode = "";
+                                item.FinishedAtUtc = null;
+                                item.AuthenticationRetryOnly = false;
+                                item.AuthenticationRecheckRequested = false;
+                                item.AuthenticationTrigger = "";
                             }
                         }
                         else if (job.BlockReason == "account_pool_limited")

@@ -332,14 +332,14 @@ public sealed partial class PatentWindow : Window {
 
     internal sealed class ReceiptItemContext {
         public ReceiptRecord receipt;
-        public DetailTabsContext Owner3;
+        public DetailTabsContext Owner;
 
         /// <summary>
         /// Opens only on the second click of a double click; the first click reaching this handler
         /// does nothing.
         /// </summary>
         internal void OnReceiptDoubleClick(object sender, MouseButtonEventArgs e) {
-            if (e.ClickCount == 2) Owner3.Window.OpenReceipt(receipt);
+            if (e.ClickCount == 2) Owner.Window.OpenReceipt(receipt);
         }
 
         /// <summary>
@@ -350,15 +350,15 @@ public sealed partial class PatentWindow : Window {
         }
 
         internal void OnOpenReceiptClick(object sender, RoutedEventArgs e) {
-            Owner3.Window.OpenReceipt(receipt);
+            Owner.Window.OpenReceipt(receipt);
         }
 
         internal void OnLocateReceiptClick(object sender, RoutedEventArgs e) {
-            Owner3.Window.LocateReceipt(receipt);
+            Owner.Window.LocateReceipt(receipt);
         }
 
         internal void OnEditReceiptClick(object sender, RoutedEventArgs e) {
-            Owner3.Window.EditReceipt(Owner3.Patent, receipt);
+            Owner.Window.EditReceipt(Owner.Patent, receipt);
         }
     }
 
@@ -593,7 +593,7 @@ public sealed partial class PatentWindow : Window {
         public OfficialQuerySettings settings;
         public TextBlock parallelHint;
         public StackPanel parallelChoices;
-        public PatentWindow Owner4;
+        public PatentWindow Owner;
         public Action updateParallelHint;
         public Action updateParallelControls;
         public bool loading;
